@@ -98,7 +98,8 @@ static class ApiIa
             if (!ClavesDirecto.TryRemove(clave, out var caduca) || caduca < DateTime.UtcNow)
                 return Http.Error(401, "Clave del directo no válida o caducada.");
             using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
-            await DirectoAsync(ws);
+            try { await DirectoAsync(ws); }
+            catch (Exception ex) when (ex is WebSocketException or JsonException) { Console.WriteLine($"[IA] Directo cortado: {ex.Message}"); }
             return Results.Empty;
         });
     }
@@ -111,12 +112,12 @@ static class ApiIa
     {
         var (tipo, datos) = await RecibirAsync(ws);
         JsonElement cfg = default;
-        try { if (tipo == WebSocketMessageType.Text) cfg = JsonDocument.Parse(datos).RootElement.Clone(); } catch (JsonException) { }
+        try { if (tipo == WebSocketMessageType.Text) cfg = JsonSerializer.Deserialize<JsonElement>(datos); } catch (JsonException) { }
         var frecuencia = Http.Entero(cfg, "sample_rate") ?? 0;
         if (Http.Texto(cfg, "audio_format") != "pcm_s16le" || frecuencia <= 0 || Http.Entero(cfg, "num_channels") != 1)
         {
             await EnviarAsync(ws, new { error_code = 400, error_message = "Configuración no válida: se espera pcm_s16le, sample_rate y num_channels 1." });
-            await ws.CloseAsync(WebSocketCloseStatus.InvalidPayloadData, "configuración", CancellationToken.None);
+            await ws.CloseOutputAsync(WebSocketCloseStatus.InvalidPayloadData, "configuración", CancellationToken.None);
             return;
         }
         Console.WriteLine($"[IA] Directo abierto: modelo {Http.Texto(cfg, "model")}, {frecuencia} Hz");
@@ -136,7 +137,7 @@ static class ApiIa
         tokens.Add(new { text = "<end>", is_final = true });
         await EnviarAsync(ws, new { tokens });
         await EnviarAsync(ws, new { finished = true });
-        await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "fin", CancellationToken.None);
+        await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "fin", CancellationToken.None);
     }
 
     /// <summary>Un mensaje entero del WebSocket, aunque llegue en varios trozos.</summary>
@@ -154,7 +155,7 @@ static class ApiIa
     }
 
     public static Task EnviarAsync(WebSocket ws, object mensaje) =>
-        ws.SendAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(mensaje)), WebSocketMessageType.Text, true, CancellationToken.None);
+        ws.SendAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(mensaje, Http.Json)), WebSocketMessageType.Text, true, CancellationToken.None);
 
     /// <summary>Los segundos de un WAV PCM según su cabecera; si no es un WAV, como PCM de 16 kHz mono 16 bits.</summary>
     static double SegundosWav(byte[] wav)

@@ -12,6 +12,8 @@ static class ApiPanel
     /// <summary>Términos propios de la cuenta de pruebas: van en la config y en el permiso del directo.</summary>
     static readonly string[] Terminos = ["Alsanex", "Veltano", "LorveRo"];
 
+    static readonly char[] Signos = "¿?¡!.,;:«»\"'()".ToCharArray();
+
     /// <summary>Un atajo en la forma que guarda el panel: JSON con los modificadores y el KeyboardEvent.code.</summary>
     static string Atajo(string code) => JsonSerializer.Serialize(new { ctrl = true, alt = true, shift = false, meta = false, code });
 
@@ -81,12 +83,13 @@ static class ApiPanel
 
             var palabras = pregunta.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             var respuesta = $"Has preguntado «{pregunta.Trim()}» ({palabras.Length} palabras) al asistente {Http.Texto(b, "agentId") ?? "predeterminado"}. " +
-                            $"La palabra más larga es «{palabras.MaxBy(p => p.Length)}».";
+                            $"La palabra más larga es «{palabras.Select(p => p.Trim(Signos)).MaxBy(p => p.Length)}».";
             ctx.Response.ContentType = "text/event-stream";
             ctx.Response.Headers.CacheControl = "no-cache";
-            foreach (var trozo in respuesta.Split(' '))
+            var trozos = respuesta.Split(' ');
+            for (var i = 0; i < trozos.Length; i++)
             {
-                await Http.Evento(ctx.Response, new { text = trozo + " " });
+                await Http.Evento(ctx.Response, new { text = (i == 0 ? "" : " ") + trozos[i] });
                 await Task.Delay(30);
             }
             await Http.Evento(ctx.Response, new { fullResponse = respuesta });

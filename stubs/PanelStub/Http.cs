@@ -1,4 +1,5 @@
 // Stand-in of the agent panel for this project: helpers shared by its endpoint groups.
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace PanelStub;
@@ -29,10 +30,13 @@ static class Http
     public static int? Entero(JsonElement e, string nombre) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(nombre, out var v) && v.TryGetInt32(out var n) ? n : null;
 
+    /// <summary>JSON con los acentos tal cual, para los eventos y los WebSockets.</summary>
+    public static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     /// <summary>Escribe un evento SSE «data: …» y lo manda al momento.</summary>
     public static async Task Evento(HttpResponse r, object datos)
     {
-        await r.WriteAsync("data: " + (datos as string ?? JsonSerializer.Serialize(datos)) + "\n\n");
+        await r.WriteAsync("data: " + (datos as string ?? JsonSerializer.Serialize(datos, Json)) + "\n\n");
         await r.Body.FlushAsync();
     }
 

@@ -147,6 +147,9 @@ if (webview) webview.addEventListener('message', e => {
 });
 else $('aviso').textContent = 'Sin WebView2: esta página se abre dentro del programa.';
 
+// Al salir, el programa llama a esta función para cerrar la sesión del agente.
+window.cerrarSesionCompleta = () => { enviar(JSON.stringify(listos.DICTADO_TEARDOWN())); enviar(JSON.stringify(listos.SOFTPHONE_CLOSE())); };
+
 lista.value = 'SIP_CREDENTIALS';
 lista.onchange();
 </script>

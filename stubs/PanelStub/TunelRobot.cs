@@ -65,16 +65,16 @@ static class TunelRobot
                     break;
                 case "error":
                     Console.WriteLine($"[Túnel {tarea}] el robot no pudo abrir el canal {Http.Entero(m, "canal")}: {Http.Texto(m, "mensaje")}");
-                    await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "fin", plazo.Token);
+                    await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "fin", plazo.Token);
                     return;
                 case "cerrar":
                     Console.WriteLine($"[Túnel {tarea}] el robot cerró el canal {Http.Entero(m, "canal")} antes de responder");
-                    await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "fin", plazo.Token);
+                    await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "fin", plazo.Token);
                     return;
             }
         }
         await ApiIa.EnviarAsync(ws, new { tipo = "cerrar", canal });
-        await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "fin", plazo.Token);
+        await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "fin", plazo.Token);
         Console.WriteLine($"[Túnel {tarea}] canal {canal} y túnel cerrados");
     }
 }
