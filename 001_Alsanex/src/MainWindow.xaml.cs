@@ -1015,7 +1015,8 @@ namespace Alsanex
             return host == "localhost"
                 || host == "127.0.0.1"
                 || host.EndsWith(".alsanex.ai", StringComparison.OrdinalIgnoreCase)
-                || host.EndsWith(".alsanex.com", StringComparison.OrdinalIgnoreCase);
+                || host.EndsWith(".alsanex.com", StringComparison.OrdinalIgnoreCase)
+                || host.Equals(new Uri(App.BaseUrl).Host, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace Alsanex
             string deviceIdB64 = System.Text.Json.JsonSerializer.Serialize(LocalPrefs.DeviceId);
             string autoArranqueJs = AutoArranque.Activo ? "true" : "false";
             await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync($@"
-                window.__boxdiloo_capacidades={Capacidades.EnJsArray};
+                window.__boxdiloo_capacidades={CapacidadesHost.Js};
                 window.__boxdiloo_instance = {InstanceNumber};
                 window.__boxdiloo_last_email = {lastEmailB64};
                 window.__boxdiloo_last_password = {lastPasswordB64};

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Windows;
+using Alsanex.Services;
 using Alsanex.Services.Dictado;
 using Alsanex.Services.LorveRo;
 
