@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -457,8 +458,8 @@ public partial class SoftphonePanel : UserControl
         for (int i = 0; i < WaveInEvent.DeviceCount; i++)
             inputs.Add(new { index = i, name = WaveInEvent.GetCapabilities(i).ProductName });
         var outputs = new List<object>();
-        for (int i = 0; i < WaveOut.DeviceCount; i++)
-            outputs.Add(new { index = i, name = WaveOut.GetCapabilities(i).ProductName });
+        for (int i = 0; i < WaveInterop.waveOutGetNumDevs(); i++)
+            outputs.Add(new { index = i, name = NombreSalida(i) });
         return new
         {
             type = "SOFTPHONE_AUDIO_DEVICES",
@@ -471,6 +472,17 @@ public partial class SoftphonePanel : UserControl
         };
     }
 
+    /// <summary>
+    /// Nombre de un dispositivo de salida de WinMM. NAudio.WinMM no trae la clase WaveOut (va en
+    /// NAudio.WinForms), así que se pregunta a waveOutGetDevCaps por su interop.
+    /// </summary>
+    private static string NombreSalida(int indice)
+    {
+        var caps = new WaveOutCapabilities();
+        NAudio.MmException.Try(WaveInterop.waveOutGetDevCaps(indice, out caps, Marshal.SizeOf(caps)), "waveOutGetDevCaps");
+        return caps.ProductName;
+    }
+
     /// <summary>"input" o "output"; -1 es el dispositivo predeterminado de Windows.</summary>
     public void SetAudioDeviceFromWeb(string deviceType, int deviceIndex)
     {
@@ -479,7 +491,7 @@ public partial class SoftphonePanel : UserControl
             _inputIndex = deviceIndex;
             _ = _sip?.SetInputDeviceAsync(deviceIndex);
         }
-        else if (deviceType == "output" && deviceIndex >= -1 && deviceIndex < WaveOut.DeviceCount)
+        else if (deviceType == "output" && deviceIndex >= -1 && deviceIndex < WaveInterop.waveOutGetNumDevs())
         {
             _outputIndex = deviceIndex;
             _ = _sip?.SetOutputDeviceAsync(deviceIndex);
