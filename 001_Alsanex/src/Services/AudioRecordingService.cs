@@ -70,12 +70,16 @@ public sealed class AudioRecordingService : IGrabadorAudio, IDisposable
             var sesion = new Sesion();
             try
             {
-                var entrada = new WaveInEvent
-                {
-                    DeviceNumber = DispositivoElegido(),
-                    WaveFormat = new WaveFormat(Frecuencia, 16, 1),
-                    BufferMilliseconds = 100
-                };
+                // Sin contexto de sincronización NAudio avisa de la parada en su propio hilo: Stop, llamado
+                // desde la UI, la espera sin bloquearse a sí mismo.
+                var contexto = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(null);
+                WaveInEvent entrada;
+                try { entrada = new WaveInEvent(); }
+                finally { SynchronizationContext.SetSynchronizationContext(contexto); }
+                entrada.DeviceNumber = DispositivoElegido();
+                entrada.WaveFormat = new WaveFormat(Frecuencia, 16, 1);
+                entrada.BufferMilliseconds = 100;
                 entrada.DataAvailable += (_, e) => AlLlegarAudio(sesion, e.Buffer, e.BytesRecorded);
                 entrada.RecordingStopped += (_, e) =>
                 {

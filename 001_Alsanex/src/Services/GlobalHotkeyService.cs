@@ -8,8 +8,8 @@ namespace Alsanex.Services;
 /// Atajos globales del dictado con un gancho de teclado de bajo nivel (<c>WH_KEYBOARD_LL</c>). El gancho
 /// vive en un hilo propio con su bucle de mensajes, así que Install/Uninstall valen desde cualquier hilo.
 /// Una tecla se compara por su posición física (código de barrido), igual que el <c>KeyboardEvent.code</c>
-/// del navegador con el que el panel guarda el atajo. Una coincidencia se traga y se avisa desde el pool
-/// de hilos, nunca desde el hilo del gancho; Esc sólo avisa (la tecla sigue su camino).
+/// del navegador con el que el panel guarda el atajo. Una coincidencia se traga y se avisa en el hilo de
+/// la UI, nunca desde el hilo del gancho; Esc sólo avisa (la tecla sigue su camino).
 /// </summary>
 public sealed class GlobalHotkeyService : IHotkeysGlobales, IDisposable
 {
@@ -194,11 +194,21 @@ public sealed class GlobalHotkeyService : IHotkeysGlobales, IDisposable
         return null;
     }
 
-    private static void Avisar(Action aviso) => ThreadPool.QueueUserWorkItem(_ =>
+    /// <summary>
+    /// Avisa fuera del hilo del gancho, en el de la UI: los orquestadores siguen allí tras cada await y los
+    /// manejadores de MainWindow (WebView2) sólo valen en ese hilo. Sin aplicación, en el pool de hilos.
+    /// </summary>
+    private static void Avisar(Action aviso)
     {
-        try { aviso(); }
-        catch (Exception ex) { Console.WriteLine($"[Hotkeys] Error atendiendo el atajo: {ex.Message}"); }
-    });
+        void Ejecutar()
+        {
+            try { aviso(); }
+            catch (Exception ex) { Console.WriteLine($"[Hotkeys] Error atendiendo el atajo: {ex.Message}"); }
+        }
+        var d = System.Windows.Application.Current?.Dispatcher;
+        if (d != null && !d.HasShutdownStarted) d.BeginInvoke(Ejecutar);
+        else ThreadPool.QueueUserWorkItem(_ => Ejecutar());
+    }
 
     private static Dictionary<string, int> CrearCodigos()
     {
