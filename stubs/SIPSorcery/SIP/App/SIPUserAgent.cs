@@ -80,6 +80,8 @@ public class SIPServerUserAgent
     {
         if (IsFinal) return;
         var response = CreateResponse(status, reason);
+        var local = _transport.GetLocalEndPoint(Invite.RemoteSIPEndPoint!.Address);
+        response.Header.Contact.Add(new SIPContactHeader(SIPNameAddr.Parse($"<sip:{Invite.URI.User}@{local.Address}:{local.Port}>")));
         if (customHeaders != null) response.Header.UnknownHeaders.AddRange(customHeaders);
         if (body != null)
         {
