@@ -143,7 +143,7 @@ public class SIPTransport
             while (!tx.Final.Task.IsCompleted)
             {
                 bool waitingForFinalOnly = invite && tx.GotProvisional;
-                var delay = Task.Delay(waitingForFinalOnly ? Timeout.Infinite : interval, ct);
+                var delay = Task.Delay(waitingForFinalOnly ? Timeout.Infinite : (int)Math.Clamp(TimerB - clock.ElapsedMilliseconds, 0, interval), ct);
                 await Task.WhenAny(tx.Final.Task, delay).ConfigureAwait(false);
                 if (tx.Final.Task.IsCompleted || ct.IsCancellationRequested || _shutdown) break;
                 if (tx.GotProvisional && invite) continue;
