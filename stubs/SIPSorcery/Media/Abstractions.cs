@@ -29,8 +29,6 @@ public readonly struct AudioFormat
 
     /// <summary>True for the default value (no format set).</summary>
     public bool IsEmpty() => ClockRate == 0;
-
-    public override string ToString() => $"{FormatName}/{ClockRate}";
 }
 
 public class EncodedAudioFrame

@@ -14,12 +14,7 @@ public enum SIPResponseStatusCodesEnum
 {
     Trying = 100,
     Ringing = 180,
-    SessionProgress = 183,
     Ok = 200,
-    Accepted = 202,
-    Unauthorised = 401,
-    ProxyAuthenticationRequired = 407,
-    RequestTimeout = 408,
     CallLegTransactionDoesNotExist = 481,
     BusyHere = 486,
     RequestTerminated = 487,
@@ -225,14 +220,13 @@ public class SIPHeader
     public string? Authorization { get; set; }
     public string? ProxyAuthorization { get; set; }
     public string? ReferTo { get; set; }
-    public string? Event { get; set; }
     /// <summary>Headers this class does not model, as "Name: value" lines, written out unchanged.</summary>
     public List<string> UnknownHeaders { get; } = new();
 
     private static readonly Dictionary<string, string> CompactForms = new()
     {
         ["v"] = "via", ["f"] = "from", ["t"] = "to", ["i"] = "call-id", ["m"] = "contact", ["l"] = "content-length",
-        ["c"] = "content-type", ["k"] = "supported", ["r"] = "refer-to", ["o"] = "event",
+        ["c"] = "content-type", ["k"] = "supported", ["r"] = "refer-to"
     };
 
     /// <summary>Splits a header value on commas that are outside quotes and angle brackets.</summary>
@@ -279,7 +273,6 @@ public class SIPHeader
             case "authorization": Authorization = value; break;
             case "proxy-authorization": ProxyAuthorization = value; break;
             case "refer-to": ReferTo = value; break;
-            case "event": Event = value; break;
             case "content-length": break;
             default: UnknownHeaders.Add($"{name.Trim()}: {value}"); break;
         }
@@ -309,7 +302,6 @@ public class SIPHeader
         Line("Authorization", Authorization);
         Line("Proxy-Authorization", ProxyAuthorization);
         Line("Refer-To", ReferTo);
-        Line("Event", Event);
         Line("Supported", string.IsNullOrEmpty(Supported) ? null : Supported);
         Line("Require", string.IsNullOrEmpty(Require) ? null : Require);
         foreach (var line in UnknownHeaders) sb.Append(line).Append("\r\n");
@@ -422,15 +414,11 @@ public class SIPResponse : SIPMessage
     private static string DefaultReason(SIPResponseStatusCodesEnum status) => status switch
     {
         SIPResponseStatusCodesEnum.Ok => "OK",
-        SIPResponseStatusCodesEnum.SessionProgress => "Session Progress",
-        SIPResponseStatusCodesEnum.ProxyAuthenticationRequired => "Proxy Authentication Required",
-        SIPResponseStatusCodesEnum.RequestTimeout => "Request Timeout",
         SIPResponseStatusCodesEnum.CallLegTransactionDoesNotExist => "Call/Transaction Does Not Exist",
         SIPResponseStatusCodesEnum.BusyHere => "Busy Here",
         SIPResponseStatusCodesEnum.RequestTerminated => "Request Terminated",
         SIPResponseStatusCodesEnum.NotAcceptableHere => "Not Acceptable Here",
         SIPResponseStatusCodesEnum.NotImplemented => "Not Implemented",
-        SIPResponseStatusCodesEnum.Unauthorised => "Unauthorized",
         _ => status.ToString(),
     };
 }
