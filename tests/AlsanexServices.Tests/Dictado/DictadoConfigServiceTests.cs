@@ -1,7 +1,7 @@
 using System.Text.Json;
 using Alsanex.Services;
 using Alsanex.Services.Dictado;
-using AlsanexServices.Tests.LorveRo;
+using AlsanexServices.Tests.Orquestacion;
 
 namespace AlsanexServices.Tests.Dictado;
 
@@ -20,7 +20,7 @@ public class DictadoConfigServiceTests
     [Fact]
     public async Task Reload_manda_las_cabeceras_y_avisa_con_la_config()
     {
-        using var panel = new PanelLocal(_ => (200, Config));
+        using var panel = new ServidorLocal(_ => (200, Config));
         var svc = new DictadoConfigService();
         var recibidas = new List<DictadoConfig>();
         svc.ConfigUpdated += recibidas.Add;
@@ -28,7 +28,7 @@ public class DictadoConfigServiceTests
         SesionAgente.Actualizar("tok-config");
         try
         {
-            svc.Bootstrap(panel.BaseUrl + "/", 12, "agente-9");
+            svc.Bootstrap(panel.Url + "/", 12, "agente-9");
             await svc.ReloadAsync();
         }
         finally { SesionAgente.Actualizar(null!); }
@@ -48,14 +48,14 @@ public class DictadoConfigServiceTests
         Assert.Equal(("a1", 4, true, true), (cfg.AsistentesIA[0].AgenteId, cfg.AsistentesIA[0].ModeloIAId, cfg.AsistentesIA[0].EsPredeterminado, cfg.AsistentesIA[0].PegarTexto));
         Assert.Equal(("es", false, true), (cfg.Humano.Idioma, cfg.Humano.PulirTextoDictado, cfg.Humano.PegarTextoDictado));
         Assert.True(JsonSerializer.Deserialize<HotkeyConfig>(cfg.Humano.Hotkey!)!.Ctrl);
-        Assert.Equal((panel.BaseUrl + "/", 12, "agente-9"), (svc.ApiBaseUrl, svc.CuentaId, svc.AgenteId));
+        Assert.Equal((panel.Url + "/", 12, "agente-9"), (svc.ApiBaseUrl, svc.CuentaId, svc.AgenteId));
     }
 
     [Fact]
     public async Task Los_fallos_avisan_ConfigUnavailable_y_conservan_la_ultima_buena()
     {
         var respuesta = (200, Config);
-        using var panel = new PanelLocal(_ => respuesta);
+        using var panel = new ServidorLocal(_ => respuesta);
         var svc = new DictadoConfigService();
         var motivos = new List<string>();
         svc.ConfigUnavailable += motivos.Add;
@@ -64,7 +64,7 @@ public class DictadoConfigServiceTests
         Assert.Single(motivos);
         Assert.Empty(panel.Peticiones);
 
-        svc.Bootstrap(panel.BaseUrl, 1, "a");
+        svc.Bootstrap(panel.Url, 1, "a");
         await svc.ReloadAsync();
         var buena = svc.Current;
         Assert.NotNull(buena);
@@ -85,11 +85,11 @@ public class DictadoConfigServiceTests
     [Fact]
     public async Task RecargarSiVieja_y_Teardown()
     {
-        using var panel = new PanelLocal(_ => (200, Config));
+        using var panel = new ServidorLocal(_ => (200, Config));
         var svc = new DictadoConfigService();
         var avisos = new List<string>();
         svc.ConfigUnavailable += avisos.Add;
-        svc.Bootstrap(panel.BaseUrl, 1, "a");
+        svc.Bootstrap(panel.Url, 1, "a");
 
         await svc.RecargarSiViejaAsync(TimeSpan.FromMinutes(5));   // no hay ninguna: carga
         await svc.RecargarSiViejaAsync(TimeSpan.FromMinutes(5));   // reciente: no

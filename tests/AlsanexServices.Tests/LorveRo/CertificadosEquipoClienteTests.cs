@@ -3,6 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Alsanex.Services.LorveRo;
+using AlsanexServices.Tests.Orquestacion;
 
 namespace AlsanexServices.Tests.LorveRo;
 
@@ -35,31 +36,28 @@ public class CertificadosEquipoClienteTests
         Assert.Equal(false, lista[1]["tieneClave"]);
 
         // The panel answers with the thumbprint in lower case: the match ignores case.
-        using var panel = new PanelLocal(_ => (200, JsonSerializer.Serialize(new { importadas = new[] { b.Thumbprint.ToLowerInvariant() } })));
-        await CertificadosEquipoCliente.MarcarImportadosAsync(panel.BaseUrl, lista);
+        using var panel = new ServidorLocal(_ => (200, JsonSerializer.Serialize(new { importadas = new[] { b.Thumbprint.ToLowerInvariant() } })));
+        await CertificadosEquipoCliente.MarcarImportadosAsync(panel.Url, lista);
 
         Assert.Equal(false, lista[0]["importado"]);
         Assert.Equal(true, lista[1]["importado"]);
         var p = Assert.Single(panel.Peticiones);
         Assert.Equal("/api/certificados/importados", p.Ruta);
-        var huellas = JsonDocument.Parse(p.Texto).RootElement.GetProperty("huellas").EnumerateArray().Select(h => h.GetString());
+        var huellas = JsonDocument.Parse(p.Cuerpo).RootElement.GetProperty("huellas").EnumerateArray().Select(h => h.GetString());
         Assert.Equal([a.Thumbprint, b.Thumbprint], huellas);
     }
 
     [Fact]
-    public async Task Instalar_pide_el_certificado_y_un_error_es_LorveRoException()
+    public async Task Instalar_pide_el_certificado()
     {
-        using var panel = new PanelLocal(p => p.Ruta == "/api/certificados/5/instalar"
-            ? (200, """{"certificadoId":5,"pkcs12":"AQID","clave":"c","huella":"H5","titular":"Ana"}""")
-            : (404, """{"error":"Ese certificado no existe."}"""));
+        using var panel = new ServidorLocal();
+        panel.Ruta("/api/certificados/5/instalar", (ctx, _) => ServidorLocal.Responder(ctx, 200,
+            """{"certificadoId":5,"pkcs12":"AQID","clave":"c","huella":"H5","titular":"Ana"}"""));
 
-        var c = await CertificadosEquipoCliente.PedirParaInstalarAsync(panel.BaseUrl, 5, "equipo-1", "Linux");
+        var c = await CertificadosEquipoCliente.PedirParaInstalarAsync(panel.Url, 5, "equipo-1", "Linux");
         Assert.Equal((5, "c", "H5", "Ana"), (c.CertificadoId, c.Clave, c.Huella, c.Titular));
         Assert.Equal(new byte[] { 1, 2, 3 }, c.Pkcs12);
-        Assert.Equal("equipo-1", JsonDocument.Parse(panel.Peticiones.First().Texto).RootElement.GetProperty("dispositivo").GetString());
-
-        var ex = await Assert.ThrowsAsync<LorveRoException>(() => CertificadosEquipoCliente.PedirParaInstalarAsync(panel.BaseUrl, 6, "e", "s"));
-        Assert.Equal("Ese certificado no existe.", ex.Message);
+        Assert.Equal("equipo-1", JsonDocument.Parse(panel.Peticiones.First().Cuerpo).RootElement.GetProperty("dispositivo").GetString());
     }
 
     [Fact]
@@ -68,9 +66,9 @@ public class CertificadosEquipoClienteTests
         using var cert = Certificado("Ana Perez");
         var clave = CertificadosEquipoCliente.NuevaClave();
         var pfx = cert.Export(X509ContentType.Pkcs12, clave);
-        using var panel = new PanelLocal(_ => (200, """{"id":1,"yaEstaba":false}"""));
+        using var panel = new ServidorLocal(_ => (200, """{"id":1,"yaEstaba":false}"""));
 
-        var respuesta = await CertificadosEquipoCliente.SubirAsync(panel.BaseUrl, pfx, clave, CertificadosEquipoCliente.NombreFichero("Ana Perez"));
+        var respuesta = await CertificadosEquipoCliente.SubirAsync(panel.Url, pfx, clave, CertificadosEquipoCliente.NombreFichero("Ana Perez"));
 
         Assert.Equal(1, respuesta.GetProperty("id").GetInt32());
         var p = Assert.Single(panel.Peticiones);

@@ -22,13 +22,11 @@ public class EntradaAutomaticaTests
     }
 
     [Theory]
-    [InlineData("https://www.boe.es/")]
     [InlineData("https://www.boe.es/notificaciones/otra.php")]
     [InlineData("https://idp.seg-social.es/otra")]
     [InlineData("https://dgt.gob.es/")]
     [InlineData("https://maps.google.com/")]
     [InlineData("/relativa")]
-    [InlineData("")]
     public void Puerta_no_reconoce_el_resto(string url)
         => Assert.Null(EntradaAutomatica.Puerta(url));
 

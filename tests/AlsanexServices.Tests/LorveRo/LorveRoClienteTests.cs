@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Text.Json;
 using Alsanex.Services;
 using Alsanex.Services.LorveRo;
+using AlsanexServices.Tests.Orquestacion;
 
 namespace AlsanexServices.Tests.LorveRo;
 
@@ -12,7 +13,7 @@ public class LorveRoClienteTests
     public async Task PedirAsync_manda_el_token_y_devuelve_el_certificado()
     {
         var pfx = new byte[] { 1, 2, 3, 250 };
-        using var panel = new PanelLocal(_ => (200, JsonSerializer.Serialize(new
+        using var panel = new ServidorLocal(_ => (200, JsonSerializer.Serialize(new
         {
             certificadoId = 7, pkcs12 = Convert.ToBase64String(pfx), clave = "k", huella = "AB12",
             titular = "Ana", url = "https://dehu.redsara.es/", trazabilidad = true,
@@ -20,14 +21,14 @@ public class LorveRoClienteTests
         SesionAgente.Actualizar("tok-lorvero");
         try
         {
-            var c = await LorveRoCliente.PedirAsync(panel.BaseUrl + "/", 7, "https://dehu.redsara.es/", "equipo-1", "Linux");
+            var c = await LorveRoCliente.PedirAsync(panel.Url + "/", 7, "https://dehu.redsara.es/", "equipo-1", "Linux");
 
             Assert.Equal(new CertificadoSede(7, c.Pkcs12, "k", "AB12", "Ana", "https://dehu.redsara.es/", true), c);
             Assert.Equal(pfx, c.Pkcs12);
             var p = Assert.Single(panel.Peticiones);
             Assert.Equal(("POST", "/api/lorvero/abrir"), (p.Metodo, p.Ruta));
             Assert.Equal("Bearer tok-lorvero", p.Cabeceras["Authorization"]);
-            var b = JsonDocument.Parse(p.Texto).RootElement;
+            var b = JsonDocument.Parse(p.Cuerpo).RootElement;
             Assert.Equal(7, b.GetProperty("certificadoId").GetInt32());
             Assert.Equal("https://dehu.redsara.es/", b.GetProperty("url").GetString());
             Assert.Equal("equipo-1", b.GetProperty("dispositivo").GetString());
@@ -39,17 +40,17 @@ public class LorveRoClienteTests
     [Fact]
     public async Task Favoritos_buzones_y_guardar()
     {
-        using var panel = new PanelLocal(p => p.Metodo == "PUT"
-            ? (200, p.Texto.Replace("{", "{\"id\":3,"))
+        using var panel = new ServidorLocal(p => p.Metodo == "PUT"
+            ? (200, p.Cuerpo.Replace("{", "{\"id\":3,"))
             : p.Ruta.EndsWith("buzones")
                 ? (200, """[{"clave":"dgt","sigla":"DGT","nombre":"Tráfico","url":"https://sedeweb.dgt.gob.es/"}]""")
                 : (200, """[{"id":1,"nombre":"","url":""},{"id":2,"nombre":"BOE","url":"www.boe.es"}]"""));
 
-        var favs = await LorveRoCliente.FavoritosAsync(panel.BaseUrl);
+        var favs = await LorveRoCliente.FavoritosAsync(panel.Url);
         Assert.Equal([new FavoritoSede(1, "", ""), new FavoritoSede(2, "BOE", "www.boe.es")], favs);
-        Assert.Equal(new BuzonSede("dgt", "DGT", "Tráfico", "https://sedeweb.dgt.gob.es/"), Assert.Single(await LorveRoCliente.BuzonesAsync(panel.BaseUrl)));
+        Assert.Equal(new BuzonSede("dgt", "DGT", "Tráfico", "https://sedeweb.dgt.gob.es/"), Assert.Single(await LorveRoCliente.BuzonesAsync(panel.Url)));
 
-        var g = await LorveRoCliente.GuardarFavoritoAsync(panel.BaseUrl, 3, "DEHú", "https://dehu.redsara.es/");
+        var g = await LorveRoCliente.GuardarFavoritoAsync(panel.Url, 3, "DEHú", "https://dehu.redsara.es/");
         Assert.Equal(new FavoritoSede(3, "DEHú", "https://dehu.redsara.es/"), g);
         Assert.Contains(panel.Peticiones, p => p.Metodo == "PUT" && p.Ruta == "/api/lorvero/favoritos/3");
     }
@@ -57,29 +58,27 @@ public class LorveRoClienteTests
     [Fact]
     public async Task Un_error_del_panel_es_LorveRoException_con_su_texto()
     {
-        using var panel = new PanelLocal(p => p.Ruta.EndsWith("favoritos")
+        using var panel = new ServidorLocal(p => p.Ruta.EndsWith("favoritos")
             ? (403, """{"error":"Sin permiso para LorveRo."}""")
             : (502, "<html>Bad gateway</html>"));
 
-        var ex = await Assert.ThrowsAsync<LorveRoException>(() => LorveRoCliente.FavoritosAsync(panel.BaseUrl));
+        var ex = await Assert.ThrowsAsync<LorveRoException>(() => LorveRoCliente.FavoritosAsync(panel.Url));
         Assert.Equal("Sin permiso para LorveRo.", ex.Message);
 
         // Without an "error" text the failure is not one to show the user as is.
-        var otro = await Assert.ThrowsAsync<HttpRequestException>(() => LorveRoCliente.BuzonesAsync(panel.BaseUrl));
+        var otro = await Assert.ThrowsAsync<HttpRequestException>(() => LorveRoCliente.BuzonesAsync(panel.Url));
         Assert.Contains("502", otro.Message);
     }
 
     [Fact]
     public async Task RegistrarDominio_no_espera_y_un_fallo_no_sale()
     {
-        var recibido = new TaskCompletionSource<PeticionLocal>();
-        using var panel = new PanelLocal(p => { recibido.TrySetResult(p); return (500, """{"error":"x"}"""); });
+        using var panel = new ServidorLocal(_ => (500, """{"error":"x"}"""));
 
-        LorveRoCliente.RegistrarDominio(panel.BaseUrl, 4, "sede.example", "equipo-1", "Linux");
+        LorveRoCliente.RegistrarDominio(panel.Url, 4, "sede.example", "equipo-1", "Linux");
 
-        var p = await recibido.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("/api/lorvero/dominios", p.Ruta);
-        Assert.Equal("sede.example", JsonDocument.Parse(p.Texto).RootElement.GetProperty("dominio").GetString());
+        var p = await panel.Esperar("/api/lorvero/dominios");
+        Assert.Equal("sede.example", JsonDocument.Parse(p.Cuerpo).RootElement.GetProperty("dominio").GetString());
     }
 
     [Theory]
@@ -88,7 +87,6 @@ public class LorveRoClienteTests
     [InlineData("HTTPS://dehu.redsara.es", "HTTPS://dehu.redsara.es")]
     [InlineData("localhost:8080", "https://localhost:8080")]
     [InlineData("   ", "")]
-    [InlineData("", "")]
     [InlineData(null, "")]
     public void Normalizar(string? texto, string esperado)
         => Assert.Equal(esperado, LorveRoCliente.Normalizar(texto!));

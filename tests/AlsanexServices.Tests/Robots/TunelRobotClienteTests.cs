@@ -4,8 +4,9 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Channels;
 using Alsanex.Services.Robots;
-using AlsanexServices.Tests.LorveRo;
+using AlsanexServices.Tests.Orquestacion;
 
 namespace AlsanexServices.Tests.Robots;
 
@@ -71,22 +72,23 @@ public class TunelRobotClienteTests
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var ct = cts.Token;
         var eco = EcoTcp(ct);
-        var cerrado = PanelLocal.PuertoLibre();
-        var baseUrl = $"http://127.0.0.1:{PanelLocal.PuertoLibre()}";
-        using var http = new HttpListener();
-        http.Prefixes.Add(baseUrl + "/");
-        http.Start();
+        var cerrado = ServidorLocal.PuertoLibre();
+        using var http = new ServidorLocal();
+        var baseUrl = http.Url;
+        // Each tunnel request is handed to the test, which answers it; it stays open until the end.
+        var llegadas = Channel.CreateUnbounded<HttpListenerContext>();
+        http.Ruta("*", (c, _) => { llegadas.Writer.TryWrite(c); return Task.WhenAny(Task.Delay(Timeout.Infinite, ct)); });
         const long tarea = 9101;
 
         TunelRobotCliente.Abrir(baseUrl, tarea, "tok-tunel");
-        var ctx = await http.GetContextAsync().WaitAsync(ct);
+        var ctx = await llegadas.Reader.ReadAsync(ct);
         Assert.Equal($"/api/robots/tareas/{tarea}/tunel", ctx.Request.Url!.AbsolutePath);
         Assert.Equal("Bearer tok-tunel", ctx.Request.Headers["Authorization"]);
         var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
 
         // A second Abrir for the same task while it is open does nothing.
         TunelRobotCliente.Abrir(baseUrl, tarea, "tok-tunel");
-        var segunda = http.GetContextAsync();
+        var segunda = llegadas.Reader.ReadAsync(ct).AsTask();
 
         await EnviarAsync(ws, new { tipo = "abrir", canal = 3, host = "127.0.0.1", puerto = eco }, ct);
         await EnviarAsync(ws, new { tipo = "abrir", canal = 4, host = "127.0.0.1", puerto = cerrado }, ct);

@@ -1,10 +1,10 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Alsanex.Costuras;
 using Alsanex.Services;
 using SIPSorcery.Media;
 using SIPSorceryMedia.Abstractions;
+using AlsanexServices.Tests.Orquestacion;
 
 namespace AlsanexServices.Tests.Sip;
 
@@ -101,10 +101,10 @@ public class SipServiceTests
 
         private Sipp(string scenario, int calls, string[] extra)
         {
-            Port = FreeUdpPort();
+            Port = ServidorLocal.PuertoLibre(udp: true);
             var psi = new ProcessStartInfo("sipp") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var a in new[] { "-sf", Path.Combine(AppContext.BaseDirectory, "Sip", scenario), "-i", "127.0.0.1", "-p", $"{Port}",
-                         "-mp", $"{FreeUdpPort()}", "-m", $"{calls}", "-nostdin", "-timeout", "30s", "-timeout_error" }.Concat(extra))
+                         "-mp", $"{ServidorLocal.PuertoLibre(udp: true)}", "-m", $"{calls}", "-nostdin", "-timeout", "30s", "-timeout_error" }.Concat(extra))
                 psi.ArgumentList.Add(a);
             _process = Process.Start(psi)!;
             DataReceivedEventHandler collect = (_, e) => { lock (_output) _output.AppendLine(e.Data); };
@@ -120,13 +120,6 @@ public class SipServiceTests
         {
             await _process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(20));
             return _process.ExitCode;
-        }
-
-        private static int FreeUdpPort()
-        {
-            using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)s.LocalEndPoint!).Port;
         }
 
         public void Dispose()

@@ -1,4 +1,4 @@
-namespace AlsanexServices.Tests.LorveRo;
+namespace AlsanexServices.Tests.Orquestacion;
 
 /// <summary>
 /// Las pruebas que ponen el token de <c>SesionAgente</c> (estático) no corren a la vez que
