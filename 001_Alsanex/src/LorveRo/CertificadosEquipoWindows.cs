@@ -47,7 +47,7 @@ internal static class CertificadosEquipoWindows
             // La respuesta sale antes de abrir el diálogo, que es modal y va en el hilo de la
             // interfaz; BeginInvoke deja que Atender vuelva sin esperar a que se cierre.
             case "CERT_PROPIEDADES":
-                Responder(origen, peticion, true, null, null);
+                FirmaLocalWindows.Responder(origen, peticion, true, null, null);
                 Application.Current.Dispatcher.BeginInvoke(() => Propiedades(huella, origen.ComoVentana));
                 return true;
         }
@@ -210,26 +210,13 @@ internal static class CertificadosEquipoWindows
     {
         _ = Task.Run(async () =>
         {
-            try { Responder(origen, peticion, true, null, await accion()); }
-            catch (LorveRoException e) { Responder(origen, peticion, false, e.Message, null); }
+            try { FirmaLocalWindows.Responder(origen, peticion, true, null, await accion()); }
+            catch (LorveRoException e) { FirmaLocalWindows.Responder(origen, peticion, false, e.Message, null); }
             catch (Exception e)
             {
                 DictadoLogger.LogException($"[Certificados] {que}", e);
-                Responder(origen, peticion, false, "No se ha podido completar la operación con el certificado.", null);
+                FirmaLocalWindows.Responder(origen, peticion, false, "No se ha podido completar la operación con el certificado.", null);
             }
         });
-    }
-
-    static void Responder(IVentanaAgente origen, string peticion, bool ok, string? error, object? datos)
-    {
-        var json = JsonSerializer.Serialize(new
-        {
-            type = "CERT_EQUIPO_RESPUESTA",
-            peticion,
-            ok,
-            error,
-            datos,
-        });
-        Application.Current.Dispatcher.Invoke(() => origen.EnviarAlWeb(json));
     }
 }

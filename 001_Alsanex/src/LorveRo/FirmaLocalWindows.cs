@@ -235,7 +235,7 @@ internal static class FirmaLocalWindows
     /// Devuelve la respuesta a la web por la ventana que hizo la petición, en el hilo
     /// de la interfaz.
     /// </summary>
-    private static void Responder(IVentanaAgente origen, string peticion, bool ok, string? error, object? datos)
+    internal static void Responder(IVentanaAgente origen, string peticion, bool ok, string? error, object? datos)
     {
         var json = JsonSerializer.Serialize(new
         {
