@@ -33,11 +33,12 @@ public partial class SipService
         _audioSink = _audio.CrearSumidero(encoder, _outputDeviceIndex, Log);
 
         var session = new DiagnosticVoIPMediaSession(new MediaEndPoints { AudioSource = _nativeSource, AudioSink = _audioSink }, Log);
-        int clockRate = 8000;
+        int clockRate = 8000, audioPayloadType = -1;
 
         session.OnAudioFormatNegotiated += format =>
         {
             clockRate = format.RtpClockRate;
+            audioPayloadType = format.FormatID;
             _negotiatedCodec = $"{format.Codec}/{format.ClockRate}";
             Log($"Codec negociado: {_negotiatedCodec}");
             CodecNegotiated?.Invoke(_negotiatedCodec);
@@ -57,14 +58,16 @@ public partial class SipService
                 if (gap > 1 && gap < 0x8000) _packetsLost += gap - 1;
                 if (gap == 0 || gap >= 0x8000) return;
             }
-            // Jitter RFC 3550: J += (|D| - J) / 16, con D la diferencia de tránsito entre dos paquetes, en ms.
+            _lastSeqNumber = packet.SequenceNumber;
+            // Jitter RFC 3550: J += (|D| - J) / 16, con D la diferencia de tránsito entre dos paquetes
+            // de audio, en ms (los eventos DTMF repiten la marca de tiempo de su inicio).
+            if (packet.PayloadType != audioPayloadType) return;
             if (_lastRxTime != DateTime.MinValue)
             {
                 double arrivalMs = (now - _lastRxTime).TotalMilliseconds;
                 double rtpMs = (int)(packet.Timestamp - _lastRtpTimestamp) * 1000.0 / clockRate;
                 _jitter += (Math.Abs(arrivalMs - rtpMs) - _jitter) / 16;
             }
-            _lastSeqNumber = packet.SequenceNumber;
             _lastRxTime = now;
             _lastRtpTimestamp = packet.Timestamp;
         };

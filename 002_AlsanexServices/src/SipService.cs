@@ -449,7 +449,7 @@ public partial class SipService
     {
         // Registration is asked to expire after 120 s. The remaining numeric arguments are passed
         // straight to SIPSorcery's registration agent.
-        var agente = new SIPRegistrationUserAgent(_sipTransport, _sipUser, _sipPassword, _sipServer, 120, 10, 300, 3, true, false);
+        var agente = new SIPRegistrationUserAgent(_sipTransport, _sipUser, _sipPassword, $"{_sipServer}:{_sipPort}", 120, 10, 300, 3, true, false);
         bool fallido = false;
 
         agente.RegistrationSuccessful += (uri, resp) =>
@@ -889,7 +889,7 @@ public partial class SipService
 
             _mediaSession = CreateMediaSession();
 
-            SIPURI destination = SIPURI.ParseSIPURI($"sip:{number}@{_sipServer}");
+            SIPURI destination = SIPURI.ParseSIPURI($"sip:{number}@{_sipServer}:{_sipPort}");
 
             bool success = await _userAgent.Call(destination.ToString(), _sipUser, _sipPassword, _mediaSession);
 
@@ -1085,7 +1085,7 @@ public partial class SipService
         {
             string dest = destination.Contains("@")
                 ? destination
-                : $"sip:{destination}@{_sipServer}";
+                : $"sip:{destination}@{_sipServer}:{_sipPort}";
 
             Log($"Transfiriendo llamada (blind) a: {dest}");
 

@@ -338,7 +338,9 @@ public partial class SoftphonePanel : UserControl
     public void SetPendingConsult(string consultId, string resumen, string titulo, bool decision)
     {
         _consulta = (consultId, resumen, titulo, decision);
-        Toast().ShowConsult(titulo, null, resumen, decision);
+        // Con el aviso de una llamada a la vista, la consulta espera a que se vaya (AlCambiarLlamada).
+        if (_toast is not { Mode: CallToastMode.Llamada, IsVisible: true })
+            Toast().ShowConsult(titulo, null, resumen, decision);
     }
 
     public void ClearPendingConsult()
@@ -420,6 +422,7 @@ public partial class SoftphonePanel : UserControl
             _remoteName = null;
             _muted = false;
             _onHold = false;
+            _sip?.ResetConsultState();
         }
         ActualizarVista();
         CallStateChanged?.Invoke();

@@ -41,7 +41,7 @@ public class VoIPMediaSession
 
     /// <summary>The codec both sides agreed on, raised on every offer/answer that settles one.</summary>
     public event Action<AudioFormat>? OnAudioFormatNegotiated;
-    /// <summary>Every RTP audio packet received.</summary>
+    /// <summary>Every RTP packet received (audio and DTMF events).</summary>
     public event Action<RTPPacket>? OnRtpPacketReceived;
     /// <summary>Every RTP packet sent (audio and DTMF events).</summary>
     public event Action<RTPPacket>? OnRtpPacketSent;
@@ -168,10 +168,10 @@ public class VoIPMediaSession
     {
         uint start;
         lock (_sendLock) { _dtmfSending = true; start = _timestamp; }
+        int step = DtmfClockRate / 50;
+        int total = durationMs * DtmfClockRate / 1000;
         try
         {
-            int step = DtmfClockRate / 50;
-            int total = durationMs * DtmfClockRate / 1000;
             for (int duration = step; ; duration += step)
             {
                 bool end = duration >= total;
@@ -190,7 +190,12 @@ public class VoIPMediaSession
         }
         finally
         {
-            lock (_sendLock) _dtmfSending = false;
+            // With no audio flowing (muted) the clock stood still: move it past this event so the next one starts at its own timestamp.
+            lock (_sendLock)
+            {
+                _dtmfSending = false;
+                if (_timestamp == start) _timestamp += (uint)total;
+            }
         }
     }
 
@@ -213,14 +218,14 @@ public class VoIPMediaSession
                 return;
             }
             var packet = RTPPacket.Parse(buffer.AsSpan(0, result.ReceivedBytes));
-            if (packet == null || packet.PayloadType == _remoteDtmfPayloadType) continue;
+            if (packet == null) continue;
             var format = packet.PayloadType == _format.FormatID ? _format
                 : LocalFormats().FirstOrDefault(f => f.FormatID == packet.PayloadType);
-            if (format.IsEmpty()) continue;
             try
             {
                 OnRtpPacketReceived?.Invoke(packet);
-                _endPoints.AudioSink?.GotEncodedMediaFrame(new EncodedAudioFrame(format, packet.Payload));
+                if (packet.PayloadType != _remoteDtmfPayloadType && !format.IsEmpty())
+                    _endPoints.AudioSink?.GotEncodedMediaFrame(new EncodedAudioFrame(format, packet.Payload));
             }
             catch (Exception ex)
             {

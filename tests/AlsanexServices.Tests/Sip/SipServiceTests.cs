@@ -54,11 +54,38 @@ public class SipServiceTests
 
             Assert.True(await accepted.Task.WaitAsync(TimeSpan.FromSeconds(10)), pbx.Output);
             Assert.Equal("600123123", caller);
-            await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.True(await pbx.ExitCodeAsync() == 0, pbx.Output);
-            // sipp echoes our RTP: the call statistics saw it come back, without gaps.
+            await sip.SendDtmfAsync('5');
+            await Task.Delay(200);
+            // sipp echoes our RTP, RFC 4733 events too: the call statistics see it come back, without gaps.
             Assert.True(sip.PacketsTx > 0 && sip.PacketsRx > 0, $"tx={sip.PacketsTx} rx={sip.PacketsRx}");
             Assert.Equal(0, sip.PacketLossPercent);
+            await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True(await pbx.ExitCodeAsync() == 0, pbx.Output);
+        }
+        finally { sip.Dispose(); }
+    }
+
+    [Fact]
+    public async Task Blind_transfer_is_accepted_then_our_leg_ends_and_the_line_is_free()
+    {
+        using var pbx = Sipp.Start("pbx_blind_transfer.xml", calls: 3);
+        var sip = new SipService(new AudioSilencioso());
+        var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var idle = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        sip.RegistrationStateChanged += r => { if (r) registered.TrySetResult(); };
+        try
+        {
+            await sip.InitializeAsync(pbx.Server, "1001", "secreto", pbx.Port);
+            await registered.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.True(await sip.MakeCallAsync("200"), pbx.Output);
+            sip.CallStateChanged += s => { if (s == SipCallState.Idle) idle.TrySetResult(); };
+
+            sip.TransferCall("300");
+
+            await idle.Task.WaitAsync(TimeSpan.FromSeconds(5)); // the REFER got its 202
+            Assert.True(await sip.MakeCallAsync("201"), pbx.Output);
+            sip.HangUp();
+            Assert.True(await pbx.ExitCodeAsync() == 0, pbx.Output); // both calls ended with our BYE
         }
         finally { sip.Dispose(); }
     }
@@ -96,7 +123,7 @@ public class SipServiceTests
         private readonly Process _process;
         private readonly System.Text.StringBuilder _output = new();
         public int Port { get; }
-        public string Server => $"127.0.0.1:{Port}";
+        public string Server => "127.0.0.1";
         public string Output { get { lock (_output) return _output.ToString(); } }
 
         private Sipp(string scenario, int calls, string[] extra)

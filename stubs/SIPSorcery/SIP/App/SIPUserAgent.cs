@@ -406,7 +406,7 @@ public class SIPUserAgent
         }
     }
 
-    /// <summary>REFER with Refer-To the target; true on a 2xx within <paramref name="timeout"/>.</summary>
+    /// <summary>REFER with Refer-To the target; true on a 2xx within <paramref name="timeout"/>, after which the call is hung up.</summary>
     public async Task<bool> BlindTransfer(SIPURI destination, TimeSpan timeout, CancellationToken ct)
     {
         SIPDialogue? dialogue;
@@ -417,7 +417,12 @@ public class SIPUserAgent
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(timeout);
         var response = await SendInDialogue(dialogue, refer, cts.Token).ConfigureAwait(false);
-        return response is { StatusCode: >= 200 and < 300 };
+        if (response is not { StatusCode: >= 200 and < 300 }) return false;
+        // Accepted: the other side carries the transfer on, so our leg ends with a BYE.
+        bool same;
+        lock (_lock) same = _dialogue == dialogue;
+        if (same) Hangup();
+        return true;
     }
 
     /// <summary>Server user agents whose final response waits for its ACK, by Call-ID.</summary>
