@@ -87,7 +87,10 @@ internal static class CertificadosEquipoWindows
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
 
-        if (store.Certificates.Find(X509FindType.FindByThumbprint, cert.Huella, false).Count > 0)
+        // Uno que una ventana de LorveRo tiene solo de paso (AlmacenTemporal) no cuenta: se
+        // instala ahora como uno nuevo.
+        if (store.Certificates.Find(X509FindType.FindByThumbprint, cert.Huella, false).Count > 0
+            && !AlmacenTemporal.EsTemporal(cert.Huella))
             return new { huella = cert.Huella, yaEstaba = true };
 
         // PersistKeySet: sin él la clave se borra al liberar el objeto y el certificado quedaría
@@ -104,6 +107,14 @@ internal static class CertificadosEquipoWindows
 
             if (!del.Thumbprint.Equals(cert.Huella, StringComparison.OrdinalIgnoreCase))
                 throw new LorveRoException("El certificado recibido no es el que se pidió");
+
+            // El de paso deja de llevarse (cerrar la ventana ya no lo quita) y sale con su clave,
+            // que no es exportable, para que quede este.
+            if (AlmacenTemporal.EsTemporal(cert.Huella))
+            {
+                AlmacenTemporal.Olvidar(cert.Huella);
+                AlmacenTemporal.Quitar(cert.Huella);
+            }
 
             // Solo el certificado, no la colección con su cadena.
             store.Add(del);

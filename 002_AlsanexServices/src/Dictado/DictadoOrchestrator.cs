@@ -26,6 +26,7 @@ public class DictadoOrchestrator : IDisposable
     private readonly Lector.LectorTtsClient? _tts;
     private readonly IReproductorAudio? _playback;
     private IPopupTextoVeltano _textoPopup; // creado por la capa nativa
+    private IntPtr _hwndPopup;              // ventana del dictado que muestra el popup (destino de Pegar)
     private IIndicadorVeltano _indicator;   // creado por la capa nativa
     private readonly IDetectorDestino _destino;
     private readonly IUiVeltano _ui;
@@ -803,11 +804,10 @@ public class DictadoOrchestrator : IDisposable
                     DictadoLogger.Log($"[Popup] Solicitando display ({nombreModulo}, {textoPopup.Length} chars)");
                     if (!string.IsNullOrWhiteSpace(textoPopup))
                     {
-                        // The target window and injector are captured now, because the popup's
-                        // paste handler runs later, after _capturedHwnd may be overwritten by a
-                        // new dictation.
+                        // The target window is captured now and goes with the text into the popup,
+                        // because its paste handler runs later, after _capturedHwnd may be
+                        // overwritten by a new dictation.
                         var hwndDestino = _capturedHwnd;
-                        var injector = _injector;
                         _ui.Encolar(() =>
                         {
                             try
@@ -815,15 +815,15 @@ public class DictadoOrchestrator : IDisposable
                                 if (_textoPopup == null)
                                 {
                                     _textoPopup = _ui.CrearPopupTexto();
-                                    // This handler is attached only once, when the instance is
-                                    // created. Later reuses keep the target window captured the
-                                    // first time.
+                                    // Attached once per instance; it pastes into the window of
+                                    // the dictation the popup shows when Pegar is clicked.
                                     _textoPopup.PasteRequested += async texto =>
                                     {
+                                        var hwnd = _hwndPopup;
                                         // A 100 ms pause before injecting lets the popup's click
                                         // finish before text goes to the target.
                                         try { await Task.Delay(100); } catch { }
-                                        try { await injector.InjectAsync(texto, hwndDestino); }
+                                        try { await _injector.InjectAsync(texto, hwnd); }
                                         catch (Exception ex) { DictadoLogger.Log($"[Popup] Error pegando: {ex.Message}"); }
                                     };
                                     // Clearing the field on close means the next display creates a
@@ -831,6 +831,7 @@ public class DictadoOrchestrator : IDisposable
                                     _textoPopup.Closed += (_, _) => _textoPopup = null;
                                     DictadoLogger.Log($"[Popup] Nueva instancia creada");
                                 }
+                                _hwndPopup = hwndDestino;
                                 _textoPopup.ShowTexto(textoPopup, nombreModulo);
                                 DictadoLogger.Log($"[Popup] ShowTexto invocado · IsVisible={_textoPopup.IsVisible}");
                             }

@@ -58,7 +58,9 @@ public sealed class DetectorFalso : IDetectorDestino
 {
     public const nint Ventana = 4242;
     public DestinoDictado Destino { get; set; } = new("Alsanex", AppTipo.Alsanexo, "alsanexo", "respondiendo en el panel del agente");
-    public nint VentanaActiva() => Ventana;
+    /// <summary>The window in front when a key is pressed.</summary>
+    public nint Activa { get; set; } = Ventana;
+    public nint VentanaActiva() => Activa;
     public DestinoDictado Detectar(nint ventana) => Destino;
     public string? TituloVentana(nint ventana) => "Panel del agente";
 }

@@ -77,6 +77,28 @@ public class DictadoOrchestratorTests
     }
 
     [Fact]
+    public async Task PegarDelPopupAunAbiertoVaALaVentanaDelUltimoDictado()
+    {
+        using var m = new Montaje();
+        m.Configuracion.Humano.MostrarPopupDictado = true;
+        m.Servidor.Ruta("/v1/chat/completions", (ctx, _) => ServidorLocal.Sse(ctx, Chunk("El presupuesto está listo."), "[DONE]"));
+        m.Detector.Activa = 0x2002;
+        await DictarAsync(m);
+        await Espera.Hasta(() => m.Dictado.CurrentActivity == null, "fin del primer dictado");
+
+        m.Detector.Activa = 0x1001;
+        m.Hotkeys.Pulsar(DictadoModo.Dictar);
+        m.Hotkeys.Pulsar(DictadoModo.Dictar);
+        await Espera.Hasta(() => m.Servidor.Peticiones.Count(p => p.Ruta == "/api/dictado/registro") == 2, "registro del segundo dictado");
+        var popup = Assert.Single(m.Ui.PopupsTexto);
+        Assert.True(popup.IsVisible);
+        popup.Pegar("El presupuesto está listo.");
+
+        await Espera.Hasta(() => m.Inyector.Pegados.Count == 1, "el pegado");
+        Assert.Equal(("El presupuesto está listo.", (nint)0x1001), m.Inyector.Pegados[0]);
+    }
+
+    [Fact]
     public async Task PreguntarTecleaLaRespuestaDelAsistenteSegunLlega()
     {
         using var m = new Montaje();
