@@ -89,8 +89,8 @@ internal static class CertificadosEquipoWindows
 
         // Uno que una ventana de LorveRo tiene solo de paso (AlmacenTemporal) no cuenta: se
         // instala ahora como uno nuevo.
-        if (store.Certificates.Find(X509FindType.FindByThumbprint, cert.Huella, false).Count > 0
-            && !AlmacenTemporal.EsTemporal(cert.Huella))
+        bool deLorveRo = AlmacenTemporal.EsTemporal(cert.Huella);
+        if (store.Certificates.Find(X509FindType.FindByThumbprint, cert.Huella, false).Count > 0 && !deLorveRo)
             return new { huella = cert.Huella, yaEstaba = true };
 
         // PersistKeySet: sin él la clave se borra al liberar el objeto y el certificado quedaría
@@ -110,7 +110,7 @@ internal static class CertificadosEquipoWindows
 
             // El de paso deja de llevarse (cerrar la ventana ya no lo quita) y sale con su clave,
             // que no es exportable, para que quede este.
-            if (AlmacenTemporal.EsTemporal(cert.Huella))
+            if (deLorveRo)
             {
                 AlmacenTemporal.Olvidar(cert.Huella);
                 AlmacenTemporal.Quitar(cert.Huella);
