@@ -91,6 +91,7 @@ public partial class SipService
     private const int FULL_RECREATE_THRESHOLD = 5;
     private const int REGISTER_RESPONSE_TIMEOUT_SECONDS = 10;
     private volatile bool _teardownInProgress;
+    private Task _teardown = Task.CompletedTask;
 
     public event Action<SipCallState> CallStateChanged;
     public event Action<string> IncomingCall;
@@ -808,6 +809,8 @@ public partial class SipService
             {
                 Log("Answer devolvió false");
                 StopAudio();
+                _mediaSession?.Close("Answer failed");
+                _mediaSession = null;
                 return false;
             }
         }
@@ -816,6 +819,8 @@ public partial class SipService
             Log("Error aceptando llamada: " + ex.Message);
             Log("Stack: " + ex.StackTrace);
             StopAudio();
+            _mediaSession?.Close("Answer failed");
+            _mediaSession = null;
             return false;
         }
     }
@@ -887,6 +892,10 @@ public partial class SipService
 
             UpdateState(SipCallState.Connecting);
 
+            // The teardown of a call hung up just before ends first; its CleanupCall would close
+            // this call's media.
+            await _teardown;
+
             _mediaSession = CreateMediaSession();
 
             SIPURI destination = SIPURI.ParseSIPURI($"sip:{number}@{_sipServer}:{_sipPort}");
@@ -928,7 +937,7 @@ public partial class SipService
         // The user agent is captured now because a reconnect may replace `_userAgent` before the
         // pooled task runs.
         var ua = _userAgent;
-        Task.Run(() =>
+        _teardown = Task.Run(() =>
         {
             try
             {
@@ -964,6 +973,13 @@ public partial class SipService
 
         if (state != SipCallState.InCall && state != SipCallState.Ringing && state != SipCallState.Connecting && state != SipCallState.IncomingCall)
             return;
+
+        // A ringing incoming call has no dialog to BYE: it is declined.
+        if (state == SipCallState.IncomingCall)
+        {
+            RejectCall();
+            return;
+        }
 
         bool outbound = state == SipCallState.Connecting || state == SipCallState.Ringing;
 
@@ -1387,6 +1403,9 @@ public partial class SipService
         StopNoiseGateMonitor();
         CancelReconnectTimer();
         _isReconnecting = false;
+        // An established call ends with its BYE before the transport closes.
+        if (_currentState is SipCallState.InCall or SipCallState.OnHold)
+            try { _userAgent?.Hangup(); } catch { }
         CleanupCall();
 
         // Apagar SIPSorcery esperando a que termine (no fire-and-forget): si no, el

@@ -792,12 +792,29 @@ public class DictadoOrchestrator : IDisposable
                     }
                 }
 
+                // Safety net final: si quedó buffer sin flushar (respuesta corta, sin newline ni puntuación),
+                // aplicar el mismo check antes de flushar. Si es un meta-comentario, se escribe la transcripción más abajo.
+                if (!flushed && !safetyNetFired && bufferStream.Length > 0)
+                {
+                    var finalBuffered = bufferStream.ToString();
+                    if (modo == DictadoModo.Dictar && LooksLikeMetaComment(finalBuffered))
+                    {
+                        DictadoLogger.Log($"[Stream] Safety net (final): meta-comentario en respuesta corta '{Truncate(finalBuffered, 80)}'");
+                        safetyNetFired = true;
+                    }
+                    else
+                    {
+                        await TypeOrAppendAsync(isOwnWindow, finalBuffered);
+                    }
+                }
+
                 // MostrarPopup es ortogonal al flujo (Pegar / SalidaVoz): si está activo, el texto final se muestra en
                 // el popup. Para Dictar usa cfg.Humano.MostrarPopupDictado; para Preguntar _asistenteActivo.MostrarPopup.
-                // La creación y el pintado del popup ocurren en el hilo de la UI.
+                // La creación y el pintado del popup ocurren en el hilo de la UI. Con la safety net el texto final es
+                // la transcripción, que es lo que se escribe.
                 if (mostrarPopup && bufferTipeado.Length > 0)
                 {
-                    var textoPopup = stripMdInitialBuffer
+                    var textoPopup = safetyNetFired ? raw : stripMdInitialBuffer
                         ? MarkdownStripper.Strip(bufferTipeado.ToString())
                         : bufferTipeado.ToString();
                     var nombreModulo = !esModoPregunta ? "Dictado" : (_asistenteActivo?.Nombre ?? "Asistente");
@@ -847,22 +864,6 @@ public class DictadoOrchestrator : IDisposable
                         DictadoLogger.Log($"[Popup] Texto vacío tras procesar — popup no se muestra");
                     }
                 }
-
-                // Safety net final: si quedó buffer sin flushar (respuesta corta, sin newline ni puntuación),
-                // aplicar el mismo check antes de flushar. Si es un meta-comentario, se escribe la transcripción más abajo.
-                if (!flushed && !safetyNetFired && bufferStream.Length > 0)
-                {
-                    var finalBuffered = bufferStream.ToString();
-                    if (modo == DictadoModo.Dictar && LooksLikeMetaComment(finalBuffered))
-                    {
-                        DictadoLogger.Log($"[Stream] Safety net (final): meta-comentario en respuesta corta '{Truncate(finalBuffered, 80)}'");
-                        safetyNetFired = true;
-                    }
-                    else
-                    {
-                        await TypeOrAppendAsync(isOwnWindow, finalBuffered);
-                    }
-                }
             }
             catch (OperationCanceledException)
             {
@@ -875,8 +876,8 @@ public class DictadoOrchestrator : IDisposable
                 DictadoLogger.LogException($"[Orchestrator] {modo} stream error", ex);
                 llamadaError = ex.Message;
 
-                // Fallback Dictar: si el LLM falló sin escribir nada, se teclea el texto crudo de Whisper.
-                if (modo == DictadoModo.Dictar && bufferTipeado.Length == 0 && !safetyNetFired)
+                // Fallback Dictar: si el LLM falló sin escribir nada, se teclea el texto crudo de Whisper (salvo sin Pegar).
+                if (modo == DictadoModo.Dictar && bufferTipeado.Length == 0 && !safetyNetFired && !skipPaste)
                 {
                     DictadoLogger.Log($"[Stream] Fallback: tipeando texto crudo de Whisper");
                     try { await TypeOrAppendAsync(isOwnWindow, raw); } catch { }
@@ -893,7 +894,7 @@ public class DictadoOrchestrator : IDisposable
                 _streamCts = null;
             }
 
-            // Safety net activado: se escribe el texto crudo de Whisper completo.
+            // Safety net activado: se escribe el texto crudo de Whisper completo, salvo que no haya que pegarlo.
             if (safetyNetFired)
             {
                 // The plazo and a meta-comment both lead here. Only the plazo records an error
@@ -906,7 +907,7 @@ public class DictadoOrchestrator : IDisposable
                 DictadoLogger.Log($"[Stream] Safety net activado — escribiendo texto crudo de Whisper");
                 // Con destino externo el hook se desinstala mientras se teclea la transcripción.
                 if (!isOwnWindow && _hotkeyService.IsInstalled) _hotkeyService.Uninstall();
-                try { await TypeOrAppendAsync(isOwnWindow, raw); }
+                try { if (!skipPaste) await TypeOrAppendAsync(isOwnWindow, raw); }
                 catch (Exception ex) { DictadoLogger.LogException("[Stream] Error tipeando rawText tras safety net", ex); }
                 finally
                 {

@@ -117,11 +117,11 @@ public class LlmCleanupClient
             @"^resultado\s*:",
             @"^texto limpio\s*:",
         };
-        // Patterns are anchored at the start, so only the opening of the reply counts. Only the
-        // first match triggers extraction.
+        // Patterns are anchored at the start, so only the opening of the reply counts, and not when
+        // the dictation itself opens that way. Only the first match triggers extraction.
         foreach (var pattern in metaCommentPatterns)
         {
-            if (Regex.IsMatch(trimmed, pattern, RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(trimmed, pattern, RegexOptions.IgnoreCase) && !Regex.IsMatch(rawText.Trim(), pattern, RegexOptions.IgnoreCase))
             {
                 DictadoLogger.Log($"[LLM] Respuesta contiene meta-comentario ('{Truncate(trimmed, 50)}') — intento extraer el texto real");
                 trimmed = ExtractAfterMarkers(trimmed);

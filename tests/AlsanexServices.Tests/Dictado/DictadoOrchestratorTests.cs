@@ -49,29 +49,36 @@ public class DictadoOrchestratorTests
         Assert.True(m.Hotkeys.IsInstalled); // the hook comes back after typing
     }
 
-    [Fact]
-    public async Task UnMetaComentarioDelLlmTecleaLaTranscripcion()
+    [Theory]
+    [InlineData("\nEl presupuesto está listo.")] // checked when the first block is let out
+    [InlineData("")]                              // a short reply, checked when the stream ends
+    public async Task UnMetaComentarioDelLlmTecleaYMuestraLaTranscripcion(string resto)
     {
         using var m = new Montaje();
+        m.Configuracion.Humano.MostrarPopupDictado = true;
         m.Servidor.Ruta("/v1/chat/completions", (ctx, _) => ServidorLocal.Sse(ctx,
-            Chunk("Aquí tienes el texto limpio:"), Chunk("\nEl presupuesto está listo."), "[DONE]"));
+            Chunk("Aquí tienes el texto limpio:"), Chunk(resto), "[DONE]"));
 
         var (_, registro) = await DictarAsync(m);
 
         Assert.Equal(m.Transcripcion, m.Inyector.Tecleado);
+        Assert.Equal((m.Transcripcion, "Dictado"), Assert.Single(m.Ui.PopupsTexto).Mostrado);
         Assert.Equal("ok", registro.GetProperty("resultado").GetString());
         Assert.Equal(m.Transcripcion, registro.GetProperty("textoLimpio").GetString());
     }
 
-    [Fact]
-    public async Task UnFalloDelLlmTecleaLaTranscripcion()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task UnFalloDelLlmTecleaLaTranscripcionSoloConPegar(bool pegar)
     {
         using var m = new Montaje();
+        m.Configuracion.Humano.PegarTextoDictado = pegar;
         m.Servidor.Ruta("/v1/chat/completions", (ctx, _) => ServidorLocal.Responder(ctx, 503, "{\"error\":\"modelo caído\"}"));
 
         var (_, registro) = await DictarAsync(m);
 
-        Assert.Equal(m.Transcripcion, m.Inyector.Tecleado);
+        Assert.Equal(pegar ? m.Transcripcion : "", m.Inyector.Tecleado);
         Assert.Equal("error_llm", registro.GetProperty("resultado").GetString());
         Assert.Contains("503", registro.GetProperty("errorMensaje").GetString());
     }
