@@ -104,7 +104,7 @@ namespace Alsanex
             string autoArranqueJs = AutoArranque.Activo ? "true" : "false";
 
             await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-                $"window.__boxdiloo_capacidades = ['softphoneNativo','avisos','badge','credenciales','autoarranque','dictado','ventanas','certificados','certificadosEquipo','tunelRobot','firmaLocal','dictadoMicrofono']; window.__boxdiloo_version = '{versionStr}'; window.__boxdiloo_instance = 1; window.__boxdiloo_last_email = {savedEmail}; window.__boxdiloo_last_password = {savedPassword}; window.__boxdiloo_device_id = {savedDeviceId}; window.__boxdiloo_autoarranque = {autoArranqueJs};");
+                $"window.__boxdiloo_capacidades = ['softphoneNativo','avisos','badge','credenciales','autoarranque','dictado','ventanas','certificados','certificadosEquipo','tunelRobot','firmaLocal','dictadoMicrofono']; window.__boxdiloo_version = '{versionStr}'; window.__boxdiloo_instance = 1; window.__boxdiloo_last_email = {savedEmail}; {SoloEnOrigenPropio($"window.__boxdiloo_last_password = {savedPassword};")} window.__boxdiloo_device_id = {savedDeviceId}; window.__boxdiloo_autoarranque = {autoArranqueJs};");
 
             // Enlaces agente, esquemas de teléfono y descargas.
             EnlacesAgente.Enganchar(webView.CoreWebView2);
@@ -243,7 +243,7 @@ namespace Alsanex
             {
                 try
                 {
-                    var json = JsonDocument.Parse(message);
+                    using var json = JsonDocument.Parse(message);
                     var root = json.RootElement;
                     if (root.TryGetProperty("type", out var typeProp))
                     {
@@ -711,7 +711,9 @@ namespace Alsanex
                         Console.WriteLine($"[Exit] Error durante el cierre: {ex.Message}");
                     }
                     
-                    // Cerramos la ventana y forzamos la terminación de la aplicación
+                    // Cerramos la ventana y forzamos la terminación de la aplicación, ya fuera de este
+                    // OnClosing: sin un await antes (WebView2 aún sin iniciar) seguiría cerrándose.
+                    await Task.Yield();
                     this.Close();
                     App.ShutdownAll();
                 }
@@ -1018,5 +1020,13 @@ namespace Alsanex
                 || host.EndsWith(".alsanex.com", StringComparison.OrdinalIgnoreCase)
                 || host.Equals(new Uri(App.BaseUrl).Host, StringComparison.OrdinalIgnoreCase);
         }
+
+        /// <summary>
+        /// Wraps script that runs as each document is created so that it runs only in documents of
+        /// the hosts that <see cref="EsOrigenPropio"/> accepts.
+        /// </summary>
+        internal static string SoloEnOrigenPropio(string js) =>
+            "if (/^(localhost|127\\.0\\.0\\.1)$|\\.alsanex\\.(ai|com)$/i.test(location.hostname) || location.hostname === "
+            + System.Text.Json.JsonSerializer.Serialize(new Uri(App.BaseUrl).Host.ToLowerInvariant()) + ") { " + js + " }";
     }
 }

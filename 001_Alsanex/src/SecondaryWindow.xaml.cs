@@ -61,7 +61,7 @@ namespace Alsanex
                 window.__boxdiloo_capacidades={CapacidadesHost.Js};
                 window.__boxdiloo_instance = {InstanceNumber};
                 window.__boxdiloo_last_email = {lastEmailB64};
-                window.__boxdiloo_last_password = {lastPasswordB64};
+                {MainWindow.SoloEnOrigenPropio($"window.__boxdiloo_last_password = {lastPasswordB64};")}
                 window.__boxdiloo_device_id = {deviceIdB64};
                 window.__boxdiloo_autoarranque = {autoArranqueJs};
             " + @"
@@ -169,7 +169,7 @@ setInterval(function(){
             {
                 try
                 {
-                    var doc = System.Text.Json.JsonDocument.Parse(message);
+                    using var doc = System.Text.Json.JsonDocument.Parse(message);
                     var root = doc.RootElement;
 
                     if (root.TryGetProperty("type", out var typeEl))

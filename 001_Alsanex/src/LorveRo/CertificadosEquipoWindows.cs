@@ -20,7 +20,7 @@ internal static class CertificadosEquipoWindows
     /// <summary>Atiende los mensajes de certificados del equipo. Devuelve si era uno de ellos.</summary>
     public static bool Atender(string tipo, JsonElement mensaje, IVentanaAgente origen)
     {
-        var peticion = mensaje.TryGetProperty("peticion", out var p) ? p.GetString() ?? "" : "";
+        var peticion = mensaje.TryGetProperty("peticion", out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() ?? "" : "";
         var huella = mensaje.TryGetProperty("huella", out var h) ? h.GetString() ?? "" : "";
 
         switch (tipo)

@@ -37,8 +37,8 @@ internal static class FirmaLocalWindows
                 ? v.GetString() ?? "" : "";
 
         // The request id is copied into every reply so the web can pair the answer with its call;
-        // without one it goes back empty.
-        var peticion = mensaje.TryGetProperty("peticion", out var p) ? p.GetString() ?? "" : "";
+        // without one, or with one that is not a string, it goes back empty.
+        var peticion = Texto(mensaje, "peticion");
 
         switch (tipo)
         {

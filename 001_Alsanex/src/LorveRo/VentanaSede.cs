@@ -575,7 +575,7 @@ public partial class VentanaSede : Window
             OcultarPanel();
             // A manual navigation also makes the doors available again.
             _puertasUsadas.Clear();
-            Web.CoreWebView2.Navigate(u.ToString());
+            Web.CoreWebView2.Navigate(u.AbsoluteUri);
         }
     }
 

@@ -43,9 +43,9 @@ public static class CertificadosEquipoMac
     /// </summary>
     public static bool Atender(string tipo, JsonElement mensaje, Action<string> enviar)
     {
-        // If "peticion" or "huella" is missing or null, it becomes an empty string, so every reply
-        // still carries a request id, even an empty one.
-        var peticion = mensaje.TryGetProperty("peticion", out var p) ? p.GetString() ?? "" : "";
+        // If "peticion" or "huella" is missing or null (or "peticion" is not a string), it becomes an
+        // empty string, so every reply still carries a request id, even an empty one.
+        var peticion = mensaje.TryGetProperty("peticion", out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() ?? "" : "";
         var huella = mensaje.TryGetProperty("huella", out var h) ? h.GetString() ?? "" : "";
 
         switch (tipo)

@@ -210,7 +210,7 @@ public sealed class VentanaSedeMac : NSWindowDelegate
         var normalizada = LorveRoCliente.Normalizar(texto);
         if (Uri.TryCreate(normalizada, UriKind.Absolute, out var destino) &&
             (destino.Scheme == "https" || destino.Scheme == "http"))
-            Ir(destino.ToString());
+            Ir(destino.AbsoluteUri);
     }
 
     // --- Favoritos ---

@@ -31,13 +31,14 @@ public sealed class AudioSoftphoneNAudio : IAudioSoftphone
             // so PararRingback must run before another one can start.
             if (_ringbackPlayer != null) return;
 
+            WaveOutEvent? player = null;
             try
             {
                 var tone = new SineWaveProvider(425, 0.18f);
                 // The sine tone is gated by LoopStream with the values 1500 and 3000, giving the
                 // on/off ringback cadence; its output is what the player loops until stopped.
                 _ringbackLoop = new LoopStream(tone, 1500, 3000);
-                var player = new WaveOutEvent { DeviceNumber = dispositivoSalida };
+                player = new WaveOutEvent { DeviceNumber = dispositivoSalida };
                 player.Init(_ringbackLoop);
                 player.Play();
                 _ringbackPlayer = player;
@@ -45,8 +46,10 @@ public sealed class AudioSoftphoneNAudio : IAudioSoftphone
             }
             catch (Exception ex)
             {
-                // If the device fails to open, nothing is stored and the failure is only logged,
-                // so a later call can try again.
+                // If the device fails to open, what was created is released, nothing is stored and
+                // the failure is only logged, so a later call can try again.
+                try { player?.Dispose(); _ringbackLoop?.Dispose(); } catch { }
+                _ringbackLoop = null;
                 log?.Invoke($"Error iniciando ringback: {ex.Message}");
             }
         }

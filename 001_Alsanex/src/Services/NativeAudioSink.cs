@@ -71,6 +71,7 @@ public class NativeAudioSink : Costuras.ISumideroAudioSoftphone, IAudioSink, IDi
             // frame arrives.
             if (_isClosed) return;
 
+            NAudio.Wave.WaveOutEvent? device = null;
             try
             {
                 // Tear down any existing device
@@ -89,7 +90,7 @@ public class NativeAudioSink : Costuras.ISumideroAudioSoftphone, IAudioSink, IDi
                     DiscardOnBufferOverflow = true
                 };
 
-                var device = new NAudio.Wave.WaveOutEvent { DeviceNumber = _deviceIndex };
+                device = new NAudio.Wave.WaveOutEvent { DeviceNumber = _deviceIndex };
                 device.Init(_waveProvider);
                 // Playback starts here only if the sink is already started and not paused;
                 // otherwise StartAudioSink or ResumeAudioSink starts it later.
@@ -102,6 +103,7 @@ public class NativeAudioSink : Costuras.ISumideroAudioSoftphone, IAudioSink, IDi
             catch (Exception ex)
             {
                 Log($"⚠️ Error inicializando playback: {ex.Message}");
+                try { device?.Dispose(); } catch { }
                 OnAudioSinkError?.Invoke(ex.Message);
             }
         }

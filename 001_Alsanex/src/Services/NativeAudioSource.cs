@@ -87,8 +87,8 @@ namespace Alsanex.Services
 
         public Task StartAudio()
         {
-            // A second call while capture is running does nothing. If starting fails, _isStarted
-            // stays false, so a later call will try again.
+            // A second call while capture is running does nothing. If starting fails, the device is
+            // released and _isStarted stays false, so a later call will try again.
             if (_isStarted) return Task.CompletedTask;
 
             try
@@ -127,6 +127,7 @@ namespace Alsanex.Services
             catch (Exception ex)
             {
                 Log($"⚠️ Error iniciando NativeAudioSource: {ex.Message}");
+                CloseAudio();
                 OnAudioSourceError?.Invoke(ex.Message);
             }
 
