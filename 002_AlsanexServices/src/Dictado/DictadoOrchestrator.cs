@@ -792,26 +792,10 @@ public class DictadoOrchestrator : IDisposable
                     }
                 }
 
-                // Safety net final: si quedó buffer sin flushar (respuesta corta, sin newline ni puntuación),
-                // aplicar el mismo check antes de flushar. Si es un meta-comentario, se escribe la transcripción más abajo.
-                if (!flushed && !safetyNetFired && bufferStream.Length > 0)
-                {
-                    var finalBuffered = bufferStream.ToString();
-                    if (modo == DictadoModo.Dictar && LooksLikeMetaComment(finalBuffered))
-                    {
-                        DictadoLogger.Log($"[Stream] Safety net (final): meta-comentario en respuesta corta '{Truncate(finalBuffered, 80)}'");
-                        safetyNetFired = true;
-                    }
-                    else
-                    {
-                        await TypeOrAppendAsync(isOwnWindow, finalBuffered);
-                    }
-                }
-
                 // MostrarPopup es ortogonal al flujo (Pegar / SalidaVoz): si está activo, el texto final se muestra en
                 // el popup. Para Dictar usa cfg.Humano.MostrarPopupDictado; para Preguntar _asistenteActivo.MostrarPopup.
-                // La creación y el pintado del popup ocurren en el hilo de la UI. Con la safety net el texto final es
-                // la transcripción, que es lo que se escribe.
+                // La creación y el pintado del popup ocurren en el hilo de la UI. Si la safety net ya saltó, el texto
+                // final es la transcripción, que es lo que se escribe.
                 if (mostrarPopup && bufferTipeado.Length > 0)
                 {
                     var textoPopup = safetyNetFired ? raw : stripMdInitialBuffer
@@ -862,6 +846,22 @@ public class DictadoOrchestrator : IDisposable
                     else
                     {
                         DictadoLogger.Log($"[Popup] Texto vacío tras procesar — popup no se muestra");
+                    }
+                }
+
+                // Safety net final: si quedó buffer sin flushar (respuesta corta, sin newline ni puntuación),
+                // aplicar el mismo check antes de flushar. Si es un meta-comentario, se escribe la transcripción más abajo.
+                if (!flushed && !safetyNetFired && bufferStream.Length > 0)
+                {
+                    var finalBuffered = bufferStream.ToString();
+                    if (modo == DictadoModo.Dictar && LooksLikeMetaComment(finalBuffered))
+                    {
+                        DictadoLogger.Log($"[Stream] Safety net (final): meta-comentario en respuesta corta '{Truncate(finalBuffered, 80)}'");
+                        safetyNetFired = true;
+                    }
+                    else
+                    {
+                        await TypeOrAppendAsync(isOwnWindow, finalBuffered);
                     }
                 }
             }

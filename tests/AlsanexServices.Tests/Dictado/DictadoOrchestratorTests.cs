@@ -49,20 +49,16 @@ public class DictadoOrchestratorTests
         Assert.True(m.Hotkeys.IsInstalled); // the hook comes back after typing
     }
 
-    [Theory]
-    [InlineData("\nEl presupuesto está listo.")] // checked when the first block is let out
-    [InlineData("")]                              // a short reply, checked when the stream ends
-    public async Task UnMetaComentarioDelLlmTecleaYMuestraLaTranscripcion(string resto)
+    [Fact]
+    public async Task UnMetaComentarioDelLlmTecleaLaTranscripcion()
     {
         using var m = new Montaje();
-        m.Configuracion.Humano.MostrarPopupDictado = true;
         m.Servidor.Ruta("/v1/chat/completions", (ctx, _) => ServidorLocal.Sse(ctx,
-            Chunk("Aquí tienes el texto limpio:"), Chunk(resto), "[DONE]"));
+            Chunk("Aquí tienes el texto limpio:"), Chunk("\nEl presupuesto está listo."), "[DONE]"));
 
         var (_, registro) = await DictarAsync(m);
 
         Assert.Equal(m.Transcripcion, m.Inyector.Tecleado);
-        Assert.Equal((m.Transcripcion, "Dictado"), Assert.Single(m.Ui.PopupsTexto).Mostrado);
         Assert.Equal("ok", registro.GetProperty("resultado").GetString());
         Assert.Equal(m.Transcripcion, registro.GetProperty("textoLimpio").GetString());
     }

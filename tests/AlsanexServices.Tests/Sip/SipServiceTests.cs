@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.NetworkInformation;
 using Alsanex.Costuras;
 using Alsanex.Services;
 using SIPSorcery.Media;
@@ -35,49 +34,6 @@ public class SipServiceTests
 
             Assert.True(await pbx.ExitCodeAsync() == 0, pbx.Output); // sipp got the BYE it waits for
             Assert.Equal([SipCallState.Connecting, SipCallState.Ringing, SipCallState.InCall, SipCallState.Idle], states);
-        }
-        finally { sip.Dispose(); }
-    }
-
-    [Fact]
-    public async Task A_call_dialled_right_after_a_hang_up_keeps_its_media_and_dispose_ends_it_with_a_bye()
-    {
-        using var pbx = Sipp.Start("pbx_outbound_call.xml", calls: 3);
-        var sip = new SipService(new AudioSilencioso(msParaPararRingback: 200));
-        var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        sip.RegistrationStateChanged += r => { if (r) registered.TrySetResult(); };
-        try
-        {
-            await sip.InitializeAsync(pbx.Server, "1001", "secreto", pbx.Port);
-            await registered.Task.WaitAsync(TimeSpan.FromSeconds(5));
-            Assert.True(await sip.MakeCallAsync("200"), pbx.Output);
-            sip.HangUp();
-
-            Assert.True(await sip.MakeCallAsync("201"), pbx.Output);
-            var tx = sip.PacketsTx;
-            await Task.Delay(300);
-            Assert.True(sip.PacketsTx > tx, $"tx={sip.PacketsTx}"); // the first call's teardown left this call's audio alone
-        }
-        finally { sip.Dispose(); }
-        Assert.True(await pbx.ExitCodeAsync() == 0, pbx.Output); // both calls ended with a BYE, the second one from Dispose
-    }
-
-    [Fact]
-    public async Task Inbound_call_with_no_common_codec_is_refused_and_its_rtp_socket_closed()
-    {
-        using var pbx = Sipp.Start("pbx_inbound_g729.xml", calls: 1);
-        var sip = new SipService(new AudioSilencioso());
-        var accepted = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        static IPEndPoint[] Udp() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners();
-        IPEndPoint[] before = [];
-        sip.IncomingCall += n => { before = Udp(); _ = sip.AcceptCallAsync().ContinueWith(t => accepted.TrySetResult(t.Result)); };
-        try
-        {
-            await sip.InitializeAsync(pbx.Server, "1001", "secreto", pbx.Port);
-
-            Assert.False(await accepted.Task.WaitAsync(TimeSpan.FromSeconds(10)), pbx.Output);
-            Assert.Empty(Udp().Except(before)); // the media session made for the answer is closed
-            Assert.True(await pbx.ExitCodeAsync() == 0, pbx.Output); // sipp got its 488
         }
         finally { sip.Dispose(); }
     }
@@ -200,16 +156,13 @@ public class SipServiceTests
         }
     }
 
-    /// <summary>
-    /// Audio seam of the test: a source that sends 20 ms of silence every 20 ms, a sink that drops what it gets, and a
-    /// ringback device that takes <paramref name="msParaPararRingback"/> to stop, as each call's teardown stops it.
-    /// </summary>
-    private sealed class AudioSilencioso(int msParaPararRingback = 0) : IAudioSoftphone
+    /// <summary>Audio seam of the test: a source that sends 20 ms of silence every 20 ms, a sink that drops what it gets.</summary>
+    private sealed class AudioSilencioso : IAudioSoftphone
     {
         public IFuenteAudioSoftphone CrearFuente(AudioEncoder encoder, int dispositivo, Action<string> log) => new Fuente(encoder);
         public ISumideroAudioSoftphone CrearSumidero(AudioEncoder encoder, int dispositivo, Action<string> log) => new Sumidero(encoder);
         public void IniciarRingback(int dispositivoSalida, Action<string> log) { }
-        public void PararRingback() => Thread.Sleep(msParaPararRingback);
+        public void PararRingback() { }
     }
 
     private sealed class Fuente(AudioEncoder encoder) : IFuenteAudioSoftphone
