@@ -1418,7 +1418,7 @@ public partial class SipService
         var transport = _sipTransport;
         // The agent is stopped first, then there is a 1.2 s pause so its unregister can leave
         // before the transport closes the socket.
-        var backoffTask = Task.Run(async () =>
+        var shutdownTask = Task.Run(async () =>
         {
             try { regAgent?.Stop(true); } catch { }
             try { await Task.Delay(1200); } catch { }
@@ -1426,7 +1426,7 @@ public partial class SipService
         });
         // Disposal waits at most 4 s, so a stuck socket cannot block shutdown. If the wait times
         // out, the task keeps running in the background.
-        try { backoffTask.Wait(TimeSpan.FromSeconds(4)); } catch { }
+        try { shutdownTask.Wait(TimeSpan.FromSeconds(4)); } catch { }
     }
 
     private void ConfigureSipSorceryLogging()

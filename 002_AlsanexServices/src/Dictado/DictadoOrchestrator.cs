@@ -460,9 +460,6 @@ public class DictadoOrchestrator : IDisposable
             var directo = _directo;
             _directo = null;
             GuardarAudioDeDiagnostico(wav);
-            // This value is replaced two lines down by the duration taken from the WAV size. It is
-            // only kept briefly for the capture-time log.
-            durAudio = (int)captureSw.ElapsedMilliseconds;
             DictadoLogger.Log($"[Orchestrator] STOP recording: {wav.Length} bytes WAV en {captureSw.ElapsedMilliseconds}ms");
             // Bytes after the 44-byte WAV header, at 32000 bytes per second. For example, 96044
             // bytes give (96044-44)*1000/32000 = 3000 ms. A file of 44 bytes or fewer gives 0.
@@ -527,10 +524,10 @@ public class DictadoOrchestrator : IDisposable
             string? contextoEnviado = null;
 
             // Dictar sin pulir no lleva contexto: el texto se escribe tal cual.
-            var preguntaVeltanoSola = modo == DictadoModo.Dictar && !cfg.Humano.PulirTextoDictado;
+            var dictarSinPulir = modo == DictadoModo.Dictar && !cfg.Humano.PulirTextoDictado;
             // Context is built only for Dictar with polishing on. Preguntar and unpolished Dictar
             // send no context block, and conContexto stays false.
-            if (modo == DictadoModo.Dictar && !preguntaVeltanoSola)
+            if (modo == DictadoModo.Dictar && !dictarSinPulir)
             {
                 dictCtx = new DictadoContext
                 {
@@ -630,9 +627,9 @@ public class DictadoOrchestrator : IDisposable
             // Asistente: cada toggle vive por asistente; sin asistente, defaults (Pegar=true, Mostrar=false, SalidaVoz=false, SinMarkdown=false)
             // Dictado: Pulir, Pegar y Mostrar vienen de la configuración del agente humano
             //
-            // stripMdInitialBuffer: limpiar Markdown de la respuesta acumulada antes de escribirla o mostrarla (sólo Preguntar).
+            // stripMd: limpiar Markdown de la respuesta acumulada antes de escribirla o mostrarla (sólo Preguntar).
             var esModoPregunta = modo == DictadoModo.Preguntar;
-            var stripMdInitialBuffer = esModoPregunta && _asistenteActivo?.SinMarkdown == true;
+            var stripMd = esModoPregunta && _asistenteActivo?.SinMarkdown == true;
             // For Preguntar with no active assistant, skipPaste is false, so the reply is pasted
             // by default.
             var skipPaste = esModoPregunta
@@ -642,10 +639,10 @@ public class DictadoOrchestrator : IDisposable
             var mostrarPopup = esModoPregunta
                 ? _asistenteActivo?.MostrarPopup == true
                 : cfg.Humano.MostrarPopupDictado;
-            DictadoLogger.Log($"[Orchestrator] flags modo={modo} stripMd={stripMdInitialBuffer} skipPaste={skipPaste} salidaVoz={salidaVozChunks} mostrarPopup={mostrarPopup}");
-            // safetyActiva: con stripMd o skipPaste la respuesta se acumula entera y se escribe al final (ruta
+            DictadoLogger.Log($"[Orchestrator] flags modo={modo} stripMd={stripMd} skipPaste={skipPaste} salidaVoz={salidaVozChunks} mostrarPopup={mostrarPopup}");
+            // rutaBufferizada: con stripMd o skipPaste la respuesta se acumula entera y se escribe al final (ruta
             // bufferizada). En la ruta de teclear, el buffer inicial sólo existe para la safety net.
-            var safetyActiva = stripMdInitialBuffer || skipPaste;
+            var rutaBufferizada = stripMd || skipPaste;
             // Plazo del pulido (sólo Dictar con transcripción en directo): si vence antes de que llegue el primer
             // trozo, se escribe la transcripción sin pulir por la ruta de la safety net.
             plazoEstado = PlazoEnCurso;
@@ -674,7 +671,7 @@ public class DictadoOrchestrator : IDisposable
                 // chunk, and otherwise the LLM cleanup stream is used.
                 var stream = modo == DictadoModo.Preguntar
                     ? AsistenteAsStreamChunks(raw, cfg, ct)
-                    : preguntaVeltanoSola
+                    : dictarSinPulir
                         ? SinPulirAsStreamChunks(raw)
                         : _llm.CleanupStreamAsync(raw, cfg.Llm, dictCtx, ct);
 
@@ -707,7 +704,7 @@ public class DictadoOrchestrator : IDisposable
                     bufferTipeado.Append(sc.Text);
                     // On the buffered path (stripMd or skipPaste), chunks are only accumulated
                     // here. They are written after the loop, or never when skipPaste is set.
-                    if (safetyActiva) continue;
+                    if (rutaBufferizada) continue;
 
                     // Safety net pre-flush: el primer bloque se retiene hasta que es lo bastante largo o termina
                     // frase, para comprobar que no es un meta-comentario del LLM.
@@ -718,10 +715,10 @@ public class DictadoOrchestrator : IDisposable
                         // The first block is released once it reaches 80 chars, contains a
                         // newline, or ends in . ? or !. A shorter reply stays in bufferStream
                         // until the final check after the loop.
-                        var might = preflushText.Length >= 80 || preflushText.Contains('\n')
+                        var readyToFlush = preflushText.Length >= 80 || preflushText.Contains('\n')
                                     || preflushText.TrimEnd().EndsWith('.') || preflushText.TrimEnd().EndsWith('?')
                                     || preflushText.TrimEnd().EndsWith('!');
-                        if (!might) continue;
+                        if (!readyToFlush) continue;
 
                         // Sólo en Dictar: si el LLM contesta con un meta-comentario, se aborta y se escribe la transcripción.
                         if (modo == DictadoModo.Dictar && LooksLikeMetaComment(preflushText))
@@ -745,11 +742,11 @@ public class DictadoOrchestrator : IDisposable
                 }
 
                 // Ruta bufferizada: la respuesta entera se escribe ahora, salvo que no haya que pegarla.
-                if (safetyActiva && bufferTipeado.Length > 0)
+                if (rutaBufferizada && bufferTipeado.Length > 0)
                 {
                     if (!skipPaste)
                     {
-                        var textoBuffer = stripMdInitialBuffer
+                        var textoBuffer = stripMd
                             ? MarkdownStripper.Strip(bufferTipeado.ToString())
                             : bufferTipeado.ToString();
                         if (!string.IsNullOrEmpty(textoBuffer))
@@ -798,7 +795,7 @@ public class DictadoOrchestrator : IDisposable
                 // final es la transcripción, que es lo que se escribe.
                 if (mostrarPopup && bufferTipeado.Length > 0)
                 {
-                    var textoPopup = safetyNetFired ? raw : stripMdInitialBuffer
+                    var textoPopup = safetyNetFired ? raw : stripMd
                         ? MarkdownStripper.Strip(bufferTipeado.ToString())
                         : bufferTipeado.ToString();
                     var nombreModulo = !esModoPregunta ? "Dictado" : (_asistenteActivo?.Nombre ?? "Asistente");
