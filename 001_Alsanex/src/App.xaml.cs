@@ -51,9 +51,9 @@ public partial class App : Application
         {
             if (PrimaryWindow is { IsLoaded: true } principal)
                 yield return principal;
-            foreach (SecondaryWindow llamada in SecondaryWindows.Values)
-                if (llamada.IsLoaded)
-                    yield return llamada;
+            foreach (SecondaryWindow secundaria in SecondaryWindows.Values)
+                if (secundaria.IsLoaded)
+                    yield return secundaria;
         }
     }
 

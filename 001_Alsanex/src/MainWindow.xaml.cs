@@ -104,7 +104,7 @@ namespace Alsanex
             string autoArranqueJs = AutoArranque.Activo ? "true" : "false";
 
             await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-                $"window.__boxdiloo_capacidades = ['softphoneNativo','avisos','badge','credenciales','autoarranque','dictado','ventanas','certificados','certificadosEquipo','tunelRobot','firmaLocal','dictadoMicrofono']; window.__boxdiloo_version = '{versionStr}'; window.__boxdiloo_instance = 1; window.__boxdiloo_last_email = {savedEmail}; {SoloEnOrigenPropio($"window.__boxdiloo_last_password = {savedPassword};")} window.__boxdiloo_device_id = {savedDeviceId}; window.__boxdiloo_autoarranque = {autoArranqueJs};");
+                $"window.__boxdiloo_capacidades = {CapacidadesHost.Js}; window.__boxdiloo_version = '{versionStr}'; window.__boxdiloo_instance = 1; window.__boxdiloo_last_email = {savedEmail}; {SoloEnOrigenPropio($"window.__boxdiloo_last_password = {savedPassword};")} window.__boxdiloo_device_id = {savedDeviceId}; window.__boxdiloo_autoarranque = {autoArranqueJs};");
 
             // Enlaces agente, esquemas de teléfono y descargas.
             EnlacesAgente.Enganchar(webView.CoreWebView2);
@@ -420,12 +420,12 @@ namespace Alsanex
                             case "TUNEL_ROBOT_ABRIR":
                                 // Abre el túnel del robot para la tarea indicada.
                                 if (root.TryGetProperty("tareaId", out var tpTarea)
-                                    && tpTarea.TryGetInt64(out var tatarea)
+                                    && tpTarea.TryGetInt64(out var tareaId)
                                     && root.TryGetProperty("token", out var tpToken))
                                 {
                                     var t = tpToken.GetString();
                                     if (t != null)
-                                        Alsanex.Services.Robots.TunelRobotCliente.Abrir(App.BaseUrl, tatarea, t);
+                                        Alsanex.Services.Robots.TunelRobotCliente.Abrir(App.BaseUrl, tareaId, t);
                                 }
                                 break;
                             case "SESION_TOKEN":

@@ -53,16 +53,16 @@ namespace Alsanex
             StateChanged += SecondaryWindow_StateChanged;
 
 
-            string lastEmailB64 = System.Text.Json.JsonSerializer.Serialize(LocalPrefs.LastEmail ?? "");
-            string lastPasswordB64 = System.Text.Json.JsonSerializer.Serialize(LocalPrefs.LastPassword ?? "");
-            string deviceIdB64 = System.Text.Json.JsonSerializer.Serialize(LocalPrefs.DeviceId);
+            string lastEmailJson = System.Text.Json.JsonSerializer.Serialize(LocalPrefs.LastEmail ?? "");
+            string lastPasswordJson = System.Text.Json.JsonSerializer.Serialize(LocalPrefs.LastPassword ?? "");
+            string deviceIdJson = System.Text.Json.JsonSerializer.Serialize(LocalPrefs.DeviceId);
             string autoArranqueJs = AutoArranque.Activo ? "true" : "false";
             await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync($@"
                 window.__boxdiloo_capacidades={CapacidadesHost.Js};
                 window.__boxdiloo_instance = {InstanceNumber};
-                window.__boxdiloo_last_email = {lastEmailB64};
-                {MainWindow.SoloEnOrigenPropio($"window.__boxdiloo_last_password = {lastPasswordB64};")}
-                window.__boxdiloo_device_id = {deviceIdB64};
+                window.__boxdiloo_last_email = {lastEmailJson};
+                {MainWindow.SoloEnOrigenPropio($"window.__boxdiloo_last_password = {lastPasswordJson};")}
+                window.__boxdiloo_device_id = {deviceIdJson};
                 window.__boxdiloo_autoarranque = {autoArranqueJs};
             " + @"
 setInterval(function(){

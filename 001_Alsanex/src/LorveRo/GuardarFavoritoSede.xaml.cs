@@ -38,9 +38,9 @@ public partial class GuardarFavoritoSede : Window
         // does nothing.
         Hueco.SelectedIndex = libre >= 0 ? libre : favoritos.Count - 1;
 
-        var caido = (titulo ?? "").Trim();
+        var actual = (titulo ?? "").Trim();
         // The title is cut to 50 characters, trimmed again so the cut does not end in a space.
-        Nombre.Text = caido.Length > 50 ? caido[..50].TrimEnd() : caido;
+        Nombre.Text = actual.Length > 50 ? actual[..50].TrimEnd() : actual;
         Direccion.Text = url ?? "";
 
         Loaded += (_, _) =>

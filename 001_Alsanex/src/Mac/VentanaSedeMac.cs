@@ -162,18 +162,18 @@ public sealed class VentanaSedeMac : NSWindowDelegate
             if (e.Window != _ventana) return e;
             const NSEventModifierMask mascara = NSEventModifierMask.DeviceIndependentModifierFlagsMask;
             var modificadores = e.ModifierFlags & mascara;
-            if (e.KeyCode == TeclaF && (long)modificadores == (long)NSEventModifierMask.Option)
+            if (e.KeyCode == TeclaF && modificadores == NSEventModifierMask.Option)
             {
                 // ⌥F: el menú de favoritos.
                 AbrirMenuFavoritos();
                 return null;
             }
-            if (e.KeyCode == TeclaP && (long)modificadores == (long)NSEventModifierMask.Command)
+            if (e.KeyCode == TeclaP && modificadores == NSEventModifierMask.Command)
             {
                 Imprimir();
                 return null;
             }
-            if (e.KeyCode == TeclaL && (long)modificadores == (long)(NSEventModifierMask.Command | NSEventModifierMask.Option))
+            if (e.KeyCode == TeclaL && modificadores == (NSEventModifierMask.Command | NSEventModifierMask.Option))
             {
                 MostrarDescargas();
                 return null;
@@ -307,14 +307,14 @@ public sealed class VentanaSedeMac : NSWindowDelegate
     {
         var favoritos = _favoritos;
         if (favoritos is null) return;
-        var ancho = new NSView(new CGRect(0, 0, 420, 130));
+        var accesorio = new NSView(new CGRect(0, 0, 420, 130));
 
         // Qué hueco es el que se cambia — también en los vacíos, que es donde hay que poder guardar.
         var huecos = new NSPopUpButton(new CGRect(90, 98, 330, 26), false);
         foreach (var f in favoritos)
         {
-            var f2 = LorveRoCliente.Normalizar(f.Url);
-            var antes = f2.Length == 0 ? "Hueco libre (vacío)" : $"{f.Nombre}  —  {(Uri.TryCreate(f2, UriKind.Absolute, out var u) ? u.Host : f2)}";
+            var limpia = LorveRoCliente.Normalizar(f.Url);
+            var antes = limpia.Length == 0 ? "Hueco libre (vacío)" : $"{f.Nombre}  —  {(Uri.TryCreate(limpia, UriKind.Absolute, out var u) ? u.Host : limpia)}";
             huecos.Menu!.AddItem(new NSMenuItem(antes) { Tag = f.Id });
         }
         var indice = id is { } n ? favoritos.FindIndex(f => f.Id == n) : favoritos.FindIndex(f => LorveRoCliente.Normalizar(f.Url).Length == 0);
@@ -331,15 +331,15 @@ public sealed class VentanaSedeMac : NSWindowDelegate
         {
             var rotulo = NSTextField.CreateLabel(etiqueta);
             rotulo.Frame = new CGRect(0, y, 84, 18);
-            ancho.AddSubview(rotulo);
+            accesorio.AddSubview(rotulo);
         }
-        foreach (var campo in new NSView[] { huecos, campoNombre, campoUrl }) ancho.AddSubview(campo);
+        foreach (var campo in new NSView[] { huecos, campoNombre, campoUrl }) accesorio.AddSubview(campo);
 
         var aviso = new NSAlert
         {
             MessageText = "Guardar como favorito",
             InformativeText = error ?? "Lo verás también en «Seleccione un favorito», al abrir la sede de cualquier certificado.",
-            AccessoryView = ancho,
+            AccessoryView = accesorio,
             AlertStyle = error is null ? NSAlertStyle.Informational : NSAlertStyle.Warning,
         };
         aviso.AddButton("Guardar");
